@@ -1,0 +1,3 @@
+namespace Notizi.Views;
+
+public enum ScreenshotAction { Cancelled, Clipboard, CurrentNote, NewNote, SaveAs, Edit }

@@ -1,0 +1,602 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Notizi.Models;
+using Notizi.Views;
+using MediaColor = System.Windows.Media.Color;
+using MediaFontFamily = System.Windows.Media.FontFamily;
+using MediaStretch = System.Windows.Media.Stretch;
+using MediaSolidColorBrush = System.Windows.Media.SolidColorBrush;
+
+namespace Notizi.Services
+{
+    /// <summary>
+    /// Lokaler HTTP-Server auf 127.0.0.1 mit Token-Kopplung.
+    /// Schnittstellen: /ping, /pair, /note, /screenshot, /open.
+    /// </summary>
+    public sealed class LocalApiServer : System.IDisposable
+    {
+        private const string TokenHeader = "x-notizi-token";
+
+        private static System.DateTime _pairingOpenUntil = System.DateTime.MinValue;
+
+        private System.Net.Sockets.TcpListener? _listener;
+        private System.Threading.CancellationTokenSource? _cancellation;
+
+        public bool IsRunning { get; private set; }
+        public string? LastError { get; private set; }
+
+        public static bool PairingOpen => System.DateTime.UtcNow < _pairingOpenUntil;
+        public static System.TimeSpan PairingRemaining => PairingOpen ? _pairingOpenUntil - System.DateTime.UtcNow : System.TimeSpan.Zero;
+
+        public static void OpenPairingWindow(System.TimeSpan duration)
+        {
+            _pairingOpenUntil = System.DateTime.UtcNow + duration;
+        }
+
+        public static void ClosePairingWindow()
+        {
+            _pairingOpenUntil = System.DateTime.MinValue;
+        }
+
+        public void Start()
+        {
+            Stop();
+            if (!AppSettings.Current.LocalApiEnabled) return;
+            try
+            {
+                _cancellation = new System.Threading.CancellationTokenSource();
+                _listener = new System.Net.Sockets.TcpListener(
+                    System.Net.IPAddress.Loopback, AppSettings.Current.LocalApiPort);
+                _listener.Start();
+                IsRunning = true;
+                LastError = null;
+                System.Threading.Tasks.Task.Run(() => AcceptLoopAsync(_cancellation.Token));
+            }
+            catch (System.Exception ex)
+            {
+                IsRunning = false;
+                LastError = ex.Message;
+            }
+        }
+
+        public void Stop()
+        {
+            try { _cancellation?.Cancel(); _listener?.Stop(); }
+            catch { }
+            _listener = null;
+            _cancellation = null;
+            IsRunning = false;
+        }
+
+        public void Dispose() => Stop();
+
+        private async System.Threading.Tasks.Task AcceptLoopAsync(System.Threading.CancellationToken token)
+        {
+            var listener = _listener;
+            if (listener is null) return;
+            while (!token.IsCancellationRequested)
+            {
+                System.Net.Sockets.TcpClient client;
+                try { client = await listener.AcceptTcpClientAsync(token); }
+                catch { return; }
+                _ = System.Threading.Tasks.Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        try { await HandleAsync(client); }
+                        catch { }
+                    }
+                }, token);
+            }
+        }
+
+        private static async System.Threading.Tasks.Task HandleAsync(System.Net.Sockets.TcpClient client)
+        {
+            using var stream = client.GetStream();
+            client.ReceiveTimeout = 10000;
+            var (requestLine, headers, body) = await ReadRequestAsync(stream);
+            if (requestLine is null) return;
+
+            var parts = requestLine.Split(' ');
+            var method = parts.Length > 0 ? parts[0].ToUpperInvariant() : "";
+            var path = parts.Length > 1 ? parts[1] : "/";
+
+            if (method == "OPTIONS") { await WriteAsync(stream, 204, null); return; }
+
+            // /ping bleibt ohne Kopplung lesbar (zeigt Status fuer die Erweiterung),
+            // leakt aber keine Notizen.
+            if (path.StartsWith("/ping", System.StringComparison.OrdinalIgnoreCase))
+            {
+                headers.TryGetValue(TokenHeader, out var token);
+                var pairedClient = FindClient(token);
+                await WriteJsonAsync(stream, 200, new
+                {
+                    app = "notizi",
+                    version = "1.3.0",
+                    build = "2026-12-10.1",
+                    paired = pairedClient is not null,
+                    client = pairedClient?.Name,
+                    profile = DatabaseManager.ActiveProfile.Name,
+                    pairingOpen = PairingOpen
+                });
+                return;
+            }
+
+            if (path.StartsWith("/pair", System.StringComparison.OrdinalIgnoreCase) && method == "POST")
+            {
+                await HandlePairingAsync(stream, body);
+                return;
+            }
+
+            if (path.StartsWith("/open", System.StringComparison.OrdinalIgnoreCase) && method == "POST")
+            {
+                headers.TryGetValue(TokenHeader, out var token);
+                if (FindClient(token) is null) { await WriteJsonAsync(stream, 401, new { error = "Nicht gekoppelt." }); return; }
+                try
+                {
+                    OpenNote(body);
+                    await WriteJsonAsync(stream, 200, new { ok = true });
+                }
+                catch (System.Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
+                return;
+            }
+
+            if (path.StartsWith("/screenshot", System.StringComparison.OrdinalIgnoreCase) && method == "POST")
+            {
+                headers.TryGetValue(TokenHeader, out var token);
+                var pairedClient = FindClient(token);
+                if (pairedClient is null) { await WriteJsonAsync(stream, 401, new { error = "Nicht gekoppelt." }); return; }
+                pairedClient.LastUsedUtc = System.DateTime.UtcNow;
+                try
+                {
+                    OpenInEditor(body);
+                    await WriteJsonAsync(stream, 200, new { ok = true });
+                }
+                catch (System.Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
+                return;
+            }
+
+            if (path.StartsWith("/note", System.StringComparison.OrdinalIgnoreCase) && method == "POST")
+            {
+                headers.TryGetValue(TokenHeader, out var token);
+                var pairedClient = FindClient(token);
+                if (pairedClient is null)
+                {
+                    await WriteJsonAsync(stream, 401, new { error = "Nicht gekoppelt. In notizi unter Einstellungen die Kopplung freigeben." });
+                    return;
+                }
+                pairedClient.LastUsedUtc = System.DateTime.UtcNow;
+                try
+                {
+                    var id = CreateNoteFromRequest(body);
+                    await WriteJsonAsync(stream, 200, new { ok = true, id, profile = DatabaseManager.ActiveProfile.Name });
+                }
+                catch (System.Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
+                return;
+            }
+
+            await WriteJsonAsync(stream, 404, new { error = "Unbekannter Pfad." });
+        }
+
+        private static PairedClient? FindClient(string? token)
+        {
+            if (string.IsNullOrWhiteSpace(token)) return null;
+            return AppSettings.Current.PairedClients.FirstOrDefault(c => string.Equals(c.Token, token, System.StringComparison.Ordinal));
+        }
+
+        private static async System.Threading.Tasks.Task HandlePairingAsync(System.Net.Sockets.NetworkStream stream, string body)
+        {
+            if (!AppSettings.Current.LocalApiEnabled)
+            {
+                await WriteJsonAsync(stream, 403, new { error = "Die Schnittstelle ist deaktiviert." });
+                return;
+            }
+            if (!PairingOpen)
+            {
+                await WriteJsonAsync(stream, 403, new { error = "Kopplung nicht freigegeben. In notizi: Einstellungen → Browser-Erweiterung → „Kopplung freigeben“, dann erneut versuchen." });
+                return;
+            }
+
+            string name, id, code;
+            try
+            {
+                using var doc = JsonDocument.Parse(body);
+                id = Read(doc.RootElement, "id") ?? "unbekannt";
+                name = Read(doc.RootElement, "name") ?? "Browser-Erweiterung";
+                code = Read(doc.RootElement, "code") ?? "------";
+            }
+            catch { await WriteJsonAsync(stream, 400, new { error = "Ungültige Anfrage." }); return; }
+
+            // Rueckfragefenster anzeigen – Kopplung erfordert immer eine manuelle Bestaetigung.
+            var approved = Application.Current.Dispatcher.Invoke(() => Confirm(name, id, code), System.Windows.Threading.DispatcherPriority.Normal);
+            if (!approved)
+            {
+                await WriteJsonAsync(stream, 403, new { error = "Kopplung abgelehnt." });
+                return;
+            }
+
+            var token = System.Guid.NewGuid().ToString("N") + System.Guid.NewGuid().ToString("N");
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                AppSettings.Current.PairedClients.RemoveAll(c => c.Id == id);
+                AppSettings.Current.PairedClients.Add(new PairedClient
+                {
+                    Id = id, Name = name, Token = token, PairedUtc = System.DateTime.UtcNow
+                });
+                AppSettings.Current.Save();
+            });
+            ClosePairingWindow();
+            await WriteJsonAsync(stream, 200, new { paired = true, token });
+            return;
+        }
+
+        private static bool _dialogOpen;
+
+        private static bool Confirm(string name, string id, string code)
+        {
+            if (_dialogOpen) return false;
+            _dialogOpen = true;
+            try
+            {
+                var window = new PairingConfirmWindow(name, id, code);
+                window.ShowDialog();
+                return window.Approved;
+            }
+            finally { _dialogOpen = false; }
+        }
+
+        // ------------------------------------------------------------------
+        // HTTP
+        // ------------------------------------------------------------------
+
+        private static async System.Threading.Tasks.Task<(string? RequestLine, System.Collections.Generic.Dictionary<string, string> Headers, string Body)> ReadRequestAsync(System.Net.Sockets.NetworkStream stream)
+        {
+            var buffer = new MemoryStream();
+            var chunk = new byte[8192];
+            int headerEnd = -1;
+            while (headerEnd < 0)
+            {
+                var read = await stream.ReadAsync(chunk);
+                if (read <= 0) return (null, new(), string.Empty);
+                buffer.Write(chunk, 0, read);
+                headerEnd = IndexOfDoubleCrLf(buffer.ToArray());
+                if (buffer.Length > 33554432) return (null, new(), string.Empty); // 32 MB Limit (fuer Screenshots)
+            }
+
+            var all = buffer.ToArray();
+            var headerText = Encoding.UTF8.GetString(all, 0, headerEnd);
+            var lines = headerText.Split("\r\n");
+            var headers = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            foreach (var line in lines.Skip(1))
+            {
+                var idx = line.IndexOf(':');
+                if (idx > 0) headers[line[..idx].Trim()] = line[(idx + 1)..].Trim();
+            }
+
+            var contentLength = headers.TryGetValue("Content-Length", out var cl) && int.TryParse(cl, out var len) ? len : 0;
+            var bodyStart = headerEnd + 4;
+            var bodyBytes = new MemoryStream();
+            bodyBytes.Write(all, bodyStart, all.Length - bodyStart);
+            while (bodyBytes.Length < contentLength)
+            {
+                var read = await stream.ReadAsync(chunk);
+                if (read <= 0) break;
+                bodyBytes.Write(chunk, 0, read);
+            }
+            return (lines.FirstOrDefault(), headers, Encoding.UTF8.GetString(bodyBytes.ToArray()));
+        }
+
+        private static int IndexOfDoubleCrLf(byte[] data)
+        {
+            for (int i = 0; i + 3 < data.Length; i++)
+                if (data[i] == 13 && data[i + 1] == 10 && data[i + 2] == 13 && data[i + 3] == 10)
+                    return i;
+            return -1;
+        }
+
+        private static System.Threading.Tasks.Task WriteJsonAsync(System.Net.Sockets.NetworkStream stream, int status, object payload)
+            => WriteAsync(stream, status, System.Text.Json.JsonSerializer.Serialize(payload));
+
+        private static async System.Threading.Tasks.Task WriteAsync(System.Net.Sockets.NetworkStream stream, int status, string? json)
+        {
+            var body = Encoding.UTF8.GetBytes(json ?? string.Empty);
+            var header = new StringBuilder();
+            header.Append("HTTP/1.1 ").Append(status).Append(' ').Append(StatusText(status)).Append("\r\n");
+            header.Append("Content-Type: application/json; charset=utf-8\r\n");
+            header.Append("Content-Length: ").Append(body.Length).Append("\r\n");
+            header.Append("Access-Control-Allow-Origin: *\r\n");
+            header.Append("Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n");
+            header.Append("Access-Control-Allow-Headers: Content-Type, ").Append(TokenHeader).Append("\r\n");
+            header.Append("Connection: close\r\n\r\n");
+            var headerBytes = Encoding.UTF8.GetBytes(header.ToString());
+            await stream.WriteAsync(headerBytes);
+            if (body.Length > 0) await stream.WriteAsync(body);
+            await stream.FlushAsync();
+        }
+
+        private static string StatusText(int status) => status switch { 200 => "OK", 204 => "No Content", 401 => "Unauthorized", 404 => "Not Found", _ => "Internal Server Error" };
+
+        // ------------------------------------------------------------------
+        // Notiz-Anlage
+        // ------------------------------------------------------------------
+
+        private static long CreateNoteFromRequest(string body)
+        {
+            using var doc = JsonDocument.Parse(body);
+            var root = doc.RootElement;
+            var title = Read(root, "title");
+            var text = Read(root, "text");
+            var url = Read(root, "url");
+            var image = Read(root, "image");
+            var color = Read(root, "color");
+            System.Text.Json.JsonElement? blocks = root.TryGetProperty("blocks", out var b) && b.ValueKind == System.Text.Json.JsonValueKind.Array ? b.Clone() : null;
+
+            return Application.Current.Dispatcher.Invoke(() => BuildNote(title, text, url, image, color, blocks));
+        }
+
+        /// <summary>Oeffnet einen Browser-Screenshot im Bild-Editor.</summary>
+        private static void OpenInEditor(string body)
+        {
+            using var doc = JsonDocument.Parse(body);
+            var root = doc.RootElement;
+            var image = DecodeImage(Read(root, "image")) ?? throw new System.InvalidOperationException("Kein gültiges Bild übermittelt.");
+            var title = Read(root, "title");
+            var url = Read(root, "url");
+            _ = Application.Current.Dispatcher.BeginInvoke(new System.Action(() => ScreenshotService.EditExternalImage(image, title, url)), System.Windows.Threading.DispatcherPriority.Background);
+        }
+
+        private static void OpenNote(string body)
+        {
+            using var doc = JsonDocument.Parse(body);
+            if (!doc.RootElement.TryGetProperty("id", out var idElement))
+                throw new System.InvalidOperationException("Keine Notiz-Kennung übermittelt.");
+
+            var id = idElement.ValueKind switch
+            {
+                System.Text.Json.JsonValueKind.String when long.TryParse(idElement.GetString(), out var parsed) => parsed,
+                System.Text.Json.JsonValueKind.Number => idElement.GetInt64(),
+                _ => throw new System.InvalidOperationException("Ungültige Notiz-Kennung.")
+            };
+
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                NoteWindowManager.ShowById(id);
+                var window = NoteWindowManager.OpenWindows.FirstOrDefault(w => w.NoteId == id);
+                if (window is null) return;
+                var previousTopmost = window.Topmost;
+                window.Topmost = true;
+                window.Activate();
+                window.Topmost = previousTopmost;
+            });
+        }
+
+        private static string? Read(System.Text.Json.JsonElement root, string name)
+            => root.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : null;
+
+        private static long BuildNote(string? title, string? text, string? url, string? image, string? color, System.Text.Json.JsonElement? blocks = null)
+        {
+            var document = new FlowDocument
+            {
+                FontFamily = new MediaFontFamily(AppSettings.Current.EditorFontFamily),
+                FontSize = AppSettings.Current.EditorFontSize,
+                PagePadding = new Thickness(0),
+            };
+
+            if (!string.IsNullOrWhiteSpace(title))
+            {
+                document.Blocks.Add(new Paragraph(new Run(title.Trim()))
+                {
+                    FontWeight = FontWeights.Bold,
+                    FontSize = AppSettings.Current.EditorFontSize + 2,
+                    Margin = new Thickness(0, 0, 0, 6)
+                });
+            }
+
+            var decoded = DecodeImage(image);
+            if (decoded is not null)
+            {
+                double width = System.Math.Min(decoded.PixelWidth, 520);
+                var picture = new Image
+                {
+                    Source = decoded,
+                    Width = width,
+                    Height = width * decoded.PixelHeight / System.Math.Max(1, decoded.PixelWidth),
+                    Stretch = MediaStretch.Uniform
+                };
+                document.Blocks.Add(new Paragraph(new InlineUIContainer(picture))
+                {
+                    Margin = new Thickness(0, 0, 0, 6)
+                });
+            }
+
+            if (blocks is { } structuredBlocks)
+            {
+                AppendBlocks(document, structuredBlocks);
+            }
+            else if (!string.IsNullOrWhiteSpace(text))
+            {
+                foreach (var line in text.Replace("\r\n", "\n").Split('\n'))
+                    document.Blocks.Add(new Paragraph(new Run(line)) { Margin = new Thickness(0, 0, 0, 3) });
+            }
+
+            if (document.Blocks.Count == 0)
+                document.Blocks.Add(new Paragraph());
+
+            var range = new TextRange(document.ContentStart, document.ContentEnd);
+            string rtf;
+            using (var ms = new MemoryStream())
+            {
+                range.Save(ms, System.Windows.DataFormats.Rtf);
+                rtf = Encoding.UTF8.GetString(ms.ToArray());
+            }
+            var plain = range.Text ?? string.Empty;
+
+            var displayTitle = string.IsNullOrWhiteSpace(title)
+                ? (plain.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "Aus dem Browser")
+                : title.Trim();
+
+            var note = new Models.Note
+            {
+                Title = displayTitle.Length > 60 ? displayTitle[..60] + "…" : displayTitle,
+                CustomTitle = displayTitle.Length > 60 ? displayTitle[..60] + "…" : displayTitle,
+                Rtf = rtf,
+                Plain = plain,
+                Color = string.IsNullOrWhiteSpace(color) ? "#4DA3FF" : color,
+                IsOpen = false,
+                Width = 480,
+                Height = 420,
+                PosX = double.NaN,
+                PosY = double.NaN
+            };
+
+            DatabaseManager.Current.CreateNote(note);
+
+            if (!string.IsNullOrWhiteSpace(url))
+                DatabaseManager.Current.AddSource(note.Id, url, title, "Browser");
+
+            NoteWindowManager.NotifyNoteChanged(note.Id);
+            return note.Id;
+        }
+
+        /// <summary>übersetzt die strukturierten Block-Elemente der Browser-Erweiterung in den Editor-Flow-Document.</summary>
+        private static void AppendBlocks(FlowDocument document, System.Text.Json.JsonElement blocks)
+        {
+            var baseFontSize = AppSettings.Current.EditorFontSize;
+
+            foreach (var block in blocks.EnumerateArray())
+            {
+                var type = Read(block, "type") ?? "paragraph";
+                var text = Read(block, "text") ?? string.Empty;
+
+                switch (type)
+                {
+                    case "heading":
+                        var level = block.TryGetProperty("level", out var lv) && lv.ValueKind == System.Text.Json.JsonValueKind.Number ? lv.GetInt32() : 2;
+                        level = System.Math.Clamp(level, 1, 6);
+                        document.Blocks.Add(new Paragraph(new Run(text))
+                        {
+                            FontWeight = FontWeights.Bold,
+                            FontSize = baseFontSize + System.Math.Max(0, 6 - level * 1.1),
+                            Margin = new Thickness(0, level <= 2 ? 12 : 9, 0, 4)
+                        });
+                        break;
+
+                    case "quote":
+                        document.Blocks.Add(new Paragraph(new Run(text))
+                        {
+                            FontStyle = FontStyles.Italic,
+                            BorderBrush = new MediaSolidColorBrush(MediaColor.FromArgb(0x88, 0x80, 0x80, 0x80)),
+                            BorderThickness = new Thickness(3, 0, 0, 0),
+                            Padding = new Thickness(10, 2, 0, 2),
+                            Margin = new Thickness(0, 4, 0, 8)
+                        });
+                        break;
+
+                    case "code":
+                        document.Blocks.Add(new Paragraph(new Run(text))
+                        {
+                            FontFamily = new MediaFontFamily("Consolas, Courier New"),
+                            FontSize = baseFontSize - 1.5,
+                            Background = new MediaSolidColorBrush(MediaColor.FromArgb(0x22, 0x80, 0x80, 0x80)),
+                            Padding = new Thickness(8, 6, 8, 6),
+                            Margin = new Thickness(0, 4, 0, 8)
+                        });
+                        break;
+
+                    case "caption":
+                        document.Blocks.Add(new Paragraph(new Run(text))
+                        {
+                            FontSize = baseFontSize - 2,
+                            FontStyle = FontStyles.Italic,
+                            Foreground = System.Windows.Media.Brushes.Gray,
+                            Margin = new Thickness(0, 0, 0, 8)
+                        });
+                        break;
+
+                    case "rule":
+                        document.Blocks.Add(new Paragraph
+                        {
+                            BorderBrush = new MediaSolidColorBrush(MediaColor.FromArgb(0x66, 0x80, 0x80, 0x80)),
+                            BorderThickness = new Thickness(0, 0, 0, 1),
+                            Margin = new Thickness(0, 6, 0, 10)
+                        });
+                        break;
+
+                    case "list":
+                        var ordered = block.TryGetProperty("ordered", out var o) && o.ValueKind == System.Text.Json.JsonValueKind.True;
+                        var list = new List
+                        {
+                            MarkerStyle = ordered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc,
+                            Margin = new Thickness(0, 2, 0, 8),
+                            Padding = new Thickness(20, 0, 0, 0)
+                        };
+                        if (block.TryGetProperty("items", out var items) && items.ValueKind == System.Text.Json.JsonValueKind.Array)
+                        {
+                            foreach (var item in items.EnumerateArray())
+                            {
+                                var itemText = item.GetString();
+                                if (string.IsNullOrWhiteSpace(itemText)) continue;
+                                list.ListItems.Add(new ListItem(new Paragraph(new Run(itemText)) { Margin = new Thickness(0, 0, 0, 2) }));
+                            }
+                        }
+                        if (list.ListItems.Count > 0)
+                            document.Blocks.Add(list);
+                        break;
+
+                    case "image":
+                        var decoded = DecodeImage(Read(block, "data"));
+                        if (decoded is null) break;
+                        var width = System.Math.Min(decoded.PixelWidth, 520);
+                        var picture = new Image
+                        {
+                            Source = decoded,
+                            Width = width,
+                            Height = width * decoded.PixelHeight / System.Math.Max(1, decoded.PixelWidth),
+                            Stretch = MediaStretch.Uniform,
+                            ToolTip = Read(block, "alt")
+                        };
+                        document.Blocks.Add(new Paragraph(new InlineUIContainer(picture)) { Margin = new Thickness(0, 4, 0, 4) });
+                        break;
+
+                    default: // paragraph
+                        if (!string.IsNullOrWhiteSpace(text))
+                            document.Blocks.Add(new Paragraph(new Run(text)) { Margin = new Thickness(0, 0, 0, 6) });
+                        break;
+                }
+            }
+        }
+
+        private static BitmapSource? DecodeImage(string? dataUrl)
+        {
+            if (string.IsNullOrWhiteSpace(dataUrl)) return null;
+            try
+            {
+                var base64 = dataUrl;
+                var comma = base64.IndexOf(',');
+                if (base64.StartsWith("data:", System.StringComparison.OrdinalIgnoreCase) && comma > 0)
+                    base64 = base64[(comma + 1)..];
+
+                var bytes = System.Convert.FromBase64String(base64);
+                using var ms = new MemoryStream(bytes);
+                var image = new BitmapImage();
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = ms;
+                image.EndInit();
+                image.Freeze();
+                return image;
+            }
+            catch { return null; }
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace Notizi.Services;
+
+public enum NoteView { Active, Archived, Trash }

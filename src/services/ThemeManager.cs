@@ -1,0 +1,3 @@
+namespace Notizi.Services;
+
+public enum ThemeMode { System, Light, Dark }
