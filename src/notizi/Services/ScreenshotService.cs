@@ -25,7 +25,7 @@ public static class ScreenshotService
         try
         {
             var result = ScreenshotOverlay.CaptureSelection();
-            if (result.Action == ScreenshotAction.Cancel || result.Image == null) return;
+            if (result.Action == ScreenshotAction.Cancelled || result.Image == null) return;
 
             if (result.Action == ScreenshotAction.Edit)
             {
@@ -40,7 +40,7 @@ public static class ScreenshotService
                 };
 
                 // "Verwerfen" im Editor endet ohne Kopie und ohne Einfügen.
-                if (result.Action == ScreenshotAction.Cancel) return;
+                if (result.Action == ScreenshotAction.Cancelled) return;
             }
 
             CopyToClipboard(result.Image, result.Text);
@@ -179,7 +179,7 @@ public static class ScreenshotService
 
     private static NoteWindow InsertIntoNewNote(BitmapSource image, string? text = null)
     {
-        var window = NoteWindowManager.CreateNote(title: null, content: null);
+        var window = NoteWindowManager.CreateNote();
         window.InsertImage(image);
         AppendText(window, text);
         return window;

@@ -1233,7 +1233,7 @@ public partial class NoteWindow
     {
         var current = TableTools.MeasureColumns(at.Table);
         double value = at.CellIndex < current.Count
-            ? Math.Round(current[at.CellIndex].Natural) : 120;
+            ? Math.Round(current[at.CellIndex].Width) : 120;
 
         var input = PromptWindow.Ask(this, "Spaltenbreite",
             $"Breite der Spalte {at.CellIndex + 1} in Pixeln:", ((int)value).ToString());
@@ -1248,7 +1248,7 @@ public partial class NoteWindow
 
         // Only this column becomes fixed — the others keep their natural width.
         TableTools.SetColumnWidth(at.Table, at.CellIndex, pixels,
-            current.Select(m => m.Natural).ToList());
+            current.Select(m => m.Width).ToList());
     }
 
     // ---- Images --------------------------------------------------------------
