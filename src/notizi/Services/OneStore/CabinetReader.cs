@@ -105,18 +105,28 @@ public static class CabinetReader
             if (data[pos] != 'C' || data[pos + 1] != 'K')
                 throw new InvalidDataException("Beschädigter MSZIP-Block.");
 
-            using var deflate = new MemoryStream(data, pos + 2, size - 2);
+            // Der Verlauf (bis 32 KB) gilt über die Blöcke eines Ordners hinweg: er wird als
+            // unkomprimierter Deflate-Block (BFINAL 0, BTYPE 00, LEN, NLEN) vorangestellt.
+            var history = (int)Math.Min(result.Length, 32768);
+            using var deflate = new MemoryStream();
+            if (history > 0)
+            {
+                deflate.Write([0, (byte)history, (byte)(history >> 8), (byte)~history, (byte)(~history >> 8)]);
+                deflate.Write(result.GetBuffer(), (int)result.Length - history, history);
+            }
+            deflate.Write(data, pos + 2, size - 2);
+            deflate.Position = 0;
             using var inflate = new DeflateStream(deflate, CompressionMode.Decompress);
 
-            var restored = new byte[outputSize];
+            var restored = new byte[history + outputSize];
             var read = 0;
-            while (read < outputSize)
+            while (read < restored.Length)
             {
-                var n = inflate.Read(restored, read, outputSize - read);
+                var n = inflate.Read(restored, read, restored.Length - read);
                 if (n <= 0) break;
                 read += n;
             }
-            result.Write(restored, 0, read);
+            result.Write(restored, history, read - history);
             pos += size;
         }
 
