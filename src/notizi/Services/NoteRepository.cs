@@ -307,7 +307,7 @@ END;");
 SELECT {NoteColumns} FROM notes n
 WHERE {ViewClause(view)}
   AND (
-        n.id IN (SELECT f.rowid FROM notes_fts f WHERE f MATCH $match)
+        n.id IN (SELECT f.rowid FROM notes_fts f WHERE notes_fts MATCH $match)
      OR n.id IN (SELECT a.note_id FROM attachments a WHERE a.file_name LIKE $like ESCAPE '\')
   )
 ORDER BY n.modified_utc DESC;";
@@ -635,7 +635,7 @@ SELECT last_insert_rowid();";
 
         public bool AddSource(long noteId, string? url, string? title, string? app)
         {
-            if (string.IsNullOrWhiteSpace(url) && string.IsNullOrWhiteSpace(title))
+            if (string.IsNullOrWhiteSpace(url) && string.IsNullOrWhiteSpace(title) && string.IsNullOrWhiteSpace(app))
             {
                 return false;
             }
