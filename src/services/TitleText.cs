@@ -9,7 +9,7 @@ public static class TitleText
 {
     // Formatting marks and symbols that come along when a line is copied out of the
     // note editor; they are removed from the title.
-    static readonly Regex Noise = new(@"[☐☑▤📅❏📎]", RegexOptions.Compiled);
+    static readonly Regex Noise = new(@"[☐☑▤❏]|📅|📎", RegexOptions.Compiled);
     static readonly Regex Spaces = new(@"\s{2,}", RegexOptions.Compiled);
 
     /// <summary>Removes format marks, turns non-breaking spaces into spaces, collapses
