@@ -655,6 +655,7 @@ public partial class NoteWindow
             SaveNow();
             DatabaseManager.Current.SetArchived(_note.Id, true);
             NoteWindowManager.NotifyNoteChanged(_note.Id);
+            _note.IsOpen = false;
             _skipOpenFlagUpdate = true;
             Close();
         };
@@ -692,6 +693,7 @@ public partial class NoteWindow
         SaveNow();
         DatabaseManager.Current.SoftDelete(_note.Id);
         NoteWindowManager.NotifyNoteChanged(_note.Id);
+        _note.IsOpen = false;
         _skipOpenFlagUpdate = true;
         Close();
     }
@@ -1397,7 +1399,7 @@ public partial class NoteWindow
         // A click only counts exactly on the box — the caret pointer shows
         // that before the click happens.
         return paragraph.ContentStart.GetOffsetToPosition(spot)
-               < NoteTasks.OpenPrefix.Length;
+               <= NoteTasks.OpenPrefix.Length; // the Run's start tag counts as one symbol
     }
 
     private static bool IsOnMacro(TextPointer? spot) => MacroAt(spot) is not null;
@@ -1407,7 +1409,7 @@ public partial class NoteWindow
         var paragraph = spot.Paragraph;
         if (!NoteTasks.IsTask(paragraph)) return false;
 
-        if (paragraph.ContentStart.GetOffsetToPosition(spot) >= NoteTasks.OpenPrefix.Length)
+        if (paragraph.ContentStart.GetOffsetToPosition(spot) > NoteTasks.OpenPrefix.Length)
             return false;
 
         var document = Editor.Document;
@@ -1487,7 +1489,7 @@ public partial class NoteWindow
         if (created is not null)
         {
             NoteTasks.SetTask(created, true);
-            var position = created.ContentStart.GetPositionAtOffset(NoteTasks.OpenPrefix.Length);
+            var position = created.ContentStart.GetPositionAtOffset(NoteTasks.OpenPrefix.Length + 1); // + the Run's start tag
             if (position is not null) Editor.CaretPosition = position;
         }
 
@@ -1525,7 +1527,7 @@ public partial class NoteWindow
         if (task)
         {
             NoteTasks.SetTask(paragraph, true);
-            var position = paragraph.ContentStart.GetPositionAtOffset(NoteTasks.OpenPrefix.Length);
+            var position = paragraph.ContentStart.GetPositionAtOffset(NoteTasks.OpenPrefix.Length + 1); // + the Run's start tag
             if (position is not null) Editor.CaretPosition = position;
         }
         else if (bullet)

@@ -469,7 +469,7 @@ public partial class OverviewWindow : Window
         return (i == 0 ? value.ToString("0") : value.ToString("0.#")) + " " + units[i];
     }
 
-    private NoteView CurrentView => (NoteView)Math.Clamp(ViewSelector.SelectedIndex, 0, 2);
+    private NoteView CurrentView => AllViews ? NoteView.Active : (NoteView)Math.Clamp(ViewSelector.SelectedIndex, 0, 2);
     private bool AllViews => ViewSelector.SelectedIndex == 3;
     private bool TaskMode => ModeSelector.SelectedIndex == 1;
 
