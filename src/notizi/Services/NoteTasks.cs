@@ -153,12 +153,11 @@ public static class NoteTasks
         foreach (Paragraph p in Paragraphs(document))
         {
             Run? run = FirstRun(p);
-            if (run == null || run.Text.Length == 0) continue;
-            char c = run.Text[0];
-            if (c != Open && c != Done) continue;
+            if (run == null || !IsTask(p)) continue;
             if (n++ != index) continue;
 
-            run.Text = (c == Open ? Done : Open) + run.Text[1..];
+            int at = run.Text.Length - run.Text.TrimStart(' ', '\t').Length;
+            run.Text = run.Text[..at] + (run.Text[at] == Open ? Done : Open) + run.Text[(at + 1)..];
             return true;
         }
         return false;
@@ -170,7 +169,7 @@ public static class NoteTasks
     public static void SetTask(Paragraph paragraph, bool isTask)
     {
         Run? run = FirstRun(paragraph);
-        bool wasTask = run is { Text.Length: > 0 } && (run.Text[0] == Open || run.Text[0] == Done);
+        bool wasTask = IsTask(paragraph);
         if (isTask == wasTask) return;
 
         if (isTask)
@@ -181,15 +180,17 @@ public static class NoteTasks
         }
         else if (run != null)
         {
-            string rest = run.Text[1..];
-            run.Text = rest.StartsWith(' ') ? rest[1..] : rest;
+            int at = run.Text.Length - run.Text.TrimStart(' ', '\t').Length;
+            string rest = run.Text[(at + 1)..];
+            run.Text = run.Text[..at] + (rest.StartsWith(' ') ? rest[1..] : rest);
         }
     }
 
     public static bool IsTask(Paragraph paragraph)
     {
         Run? run = FirstRun(paragraph);
-        return run is { Text.Length: > 0 } && (run.Text[0] == Open || run.Text[0] == Done);
+        // Leading spaces or tabs as in Line, so the toggle counts the same checkboxes as Extract.
+        return run != null && run.Text.TrimStart(' ', '\t') is [Open or Done, ..];
     }
 
     // ── Domain: Walk paragraphs, including those in tables/list ────────────────

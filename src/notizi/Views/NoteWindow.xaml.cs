@@ -1471,7 +1471,7 @@ public partial class NoteWindow
         var paragraph = Editor.CaretPosition.Paragraph;
         if (!NoteTasks.IsTask(paragraph)) return false;
 
-        string text = new TextRange(paragraph.ContentStart, paragraph.ContentEnd).Text;
+        string text = new TextRange(paragraph.ContentStart, paragraph.ContentEnd).Text.TrimStart(' ', '\t');
         string content = text.Length > NoteTasks.OpenPrefix.Length
             ? text[NoteTasks.OpenPrefix.Length..].Trim()
             : string.Empty;
