@@ -161,6 +161,7 @@ public partial class OverviewWindow : Window
 
         RebuildColorFilter();
         ApplyFiltersAndSort();
+        if (TaskMode) return;   // In der Aufgabenliste bleiben die Notiz-Knöpfe verborgen (ApplyMode).
 
         bool inTrash = view == NoteView.Trash;
         bool inArchive = view == NoteView.Archived;
@@ -919,7 +920,7 @@ public partial class OverviewWindow : Window
         bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
 
         // Entf: Markierte löschen (in den Papierkorb oder endgültig – je nach Ansicht).
-        if (e.Key == Key.Delete && NoteList.SelectedItems.Count > 0 && !SearchBox.IsKeyboardFocusWithin)
+        if (e.Key == Key.Delete && !TaskMode && NoteList.SelectedItems.Count > 0 && !SearchBox.IsKeyboardFocusWithin)
         {
             BtnDelete_Click(this, new RoutedEventArgs());
             e.Handled = true;
