@@ -170,8 +170,8 @@ public static class TableTools
     }
 
     /// <summary>
-    /// Schreibt die von Hand gezogene Spaltenbreite – fixiert auch alle noch nicht
-    /// berührten Spalten auf ihre gemessene Breite, damit eine Breite unverändert bleibt.
+    /// Schreibt die von Hand gezogene Spaltenbreite – fixiert auch alle gemessenen, noch nicht
+    /// berührten Spalten auf ihre Breite, damit eine Breite unverändert bleibt.
     /// </summary>
     public static void SetColumnWidth(
         Table table, int index, double width, IList<double> measured)
@@ -188,8 +188,10 @@ public static class TableTools
     }
 
     /// <summary>
-    /// Misst die dargestellte Lage und Breite jeder Spalte anhand der Zellen der ersten
-    /// <see cref="TableRow"/>. Solange das Layout noch nicht steht, ist das Ergebnis leer.
+    /// Misst die dargestellte Lage und Breite jeder Spalte außer der letzten anhand der Zellen
+    /// der ersten <see cref="TableRow"/>: eine Spalte reicht bis zum Text der nächsten Zelle, ohne den
+    /// Zellabstand (bei gleichem Innenabstand der Zellen); der rechte Rand der letzten ist nicht messbar.
+    /// Solange das Layout noch nicht steht, ist das Ergebnis leer.
     /// </summary>
     public static List<(double Left, double Width)> MeasureColumns(Table table)
     {
@@ -198,16 +200,16 @@ public static class TableTools
             .SelectMany(g => g.Rows).FirstOrDefault();
         if (row is null) return result;
 
-        foreach (var cell in row.Cells)
+        for (int i = 0; i + 1 < row.Cells.Count; i++)
         {
-            var start = cell.ContentStart.GetCharacterRect(LogicalDirection.Forward);
-            var end = cell.ContentEnd.GetCharacterRect(LogicalDirection.Backward);
-            if (start.IsEmpty)
+            var start = row.Cells[i].ContentStart.GetCharacterRect(LogicalDirection.Forward);
+            var end = row.Cells[i + 1].ContentStart.GetCharacterRect(LogicalDirection.Forward);
+            if (start.IsEmpty || end.IsEmpty)
                 // The layout is not ready yet.
                 return new List<(double, double)>();
 
             double left = start.Left;
-            double right = Math.Max(end.Right, left + 24);
+            double right = Math.Max(end.Left - table.CellSpacing, left + 24);
             result.Add((left, right - left));
         }
         return result;
