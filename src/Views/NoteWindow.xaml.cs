@@ -118,8 +118,7 @@ public partial class NoteWindow
                 BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand, ToolTip = name + "  ·  " + hex
             };
-            var captured = hex;
-            swatch.MouseLeftButtonUp += (_, _) => onPick(captured);
+            swatch.MouseLeftButtonUp += (_, _) => onPick(hex);
             panel.Children.Add(swatch);
         }
 
@@ -599,9 +598,8 @@ public partial class NoteWindow
             ("Nur Text (.txt)…", "txt")
         })
         {
-            var captured = format;
             var item = new MenuItem { Header = label };
-            item.Click += (_, _) => Export(captured);
+            item.Click += (_, _) => Export(format);
             export.Items.Add(item);
         }
 
@@ -625,7 +623,6 @@ public partial class NoteWindow
         foreach (var (label, mode) in new (string, ThemeMode)[]
                  { ("Wie Windows", ThemeMode.System), ("Hell", ThemeMode.Light), ("Dunkel", ThemeMode.Dark) })
         {
-            var captured = mode;
             var item = new MenuItem
             {
                 Header = label,
@@ -633,7 +630,7 @@ public partial class NoteWindow
             };
             item.Click += (_, _) =>
             {
-                AppSettings.Current.Theme = captured;
+                AppSettings.Current.Theme = mode;
                 AppSettings.Current.Save();
                 foreach (var w in NoteWindowManager.OpenWindows)
                     w.RefreshAppearance();
@@ -1053,7 +1050,7 @@ public partial class NoteWindow
 
     private void BtnTaskList_Click(object sender, RoutedEventArgs e) => ToggleTaskList();
 
-    /// <summary>Checks off the task list entry with the given index.</summary>
+    /// <summary>Toggles the task list entry with the given index.</summary>
     /// <returns>Whether the checkbox was found and toggled.</returns>
     public bool ToggleTask(int index)
     {
@@ -1384,7 +1381,7 @@ public partial class NoteWindow
         Cursor cursor = position is not null && (IsOnTaskBox(position) || IsOnMacro(position))
             ? Cursors.Hand
             : null!;
-        if (!Equals(Editor.Cursor, cursor)) Editor.Cursor = cursor!;
+        if (!Equals(Editor.Cursor, cursor)) Editor.Cursor = cursor;
     }
 
     /// <summary>
@@ -1396,7 +1393,7 @@ public partial class NoteWindow
     {
         var paragraph = spot.Paragraph;
         if (!NoteTasks.IsTask(paragraph)) return false;
-        // A click only counts exactly on the box — the caret pointer shows
+        // A click only counts exactly on the box — the hand pointer shows
         // that before the click happens.
         return paragraph.ContentStart.GetOffsetToPosition(spot)
                <= NoteTasks.OpenPrefix.Length; // the Run's start tag counts as one symbol
@@ -1592,8 +1589,8 @@ public partial class NoteWindow
             DateCalendar.DisplayDate = _pickerPreset;
             DateCalendar.SelectedDate = _pickerPreset;
             DatePopup.IsOpen = true;
-            // Once open the calendar gets real focus — it wins arrow keys
-            // and catches the key click navigation.
+            // Once open the calendar gets real focus — it receives the arrow
+            // keys and the keyboard navigation.
             Dispatcher.BeginInvoke(new Action(() => DateCalendar.Focus()),
                 DispatcherPriority.Input);
         }), DispatcherPriority.Input);
@@ -1607,7 +1604,7 @@ public partial class NoteWindow
 
     private void DateCalendar_MouseUp(object sender, MouseButtonEventArgs e)
     {
-        // Leaving the day visual by hand — a DayButton's click goes missing
+        // Reading the day off the clicked visual by hand — a DayButton's click goes missing
         // when the calendar was focused later through a key.
         var hit = e.OriginalSource as DependencyObject;
         while (hit is not null and not CalendarDayButton)
@@ -1709,9 +1706,8 @@ public partial class NoteWindow
         var size = new MenuItem { Header = "Größe" };
         foreach (int percent in new[] { 25, 50, 75, 100 })
         {
-            int captured = percent;
             var item = new MenuItem { Header = $"{percent} % der Originalgröße" };
-            item.Click += (_, _) => ScaleImage(image, source, captured / 100.0);
+            item.Click += (_, _) => ScaleImage(image, source, percent / 100.0);
             size.Items.Add(item);
         }
         size.Items.Add(new Separator());
@@ -1773,8 +1769,7 @@ public partial class NoteWindow
 
         if (image.Parent is InlineUIContainer container)
         {
-            var range = new TextRange(container.ElementStart, container.ElementEnd);
-            range.Text = string.Empty;
+            new TextRange(container.ElementStart, container.ElementEnd).Text = string.Empty;
         }
 
         SaveNow();
@@ -1808,11 +1803,11 @@ public partial class NoteWindow
             return;
         }
 
-        double height = source is not null && source.PixelWidth > 0
+        double aspect = source is not null && source.PixelWidth > 0
             ? (double)source.PixelHeight / source.PixelWidth
             : image.ActualHeight / Math.Max(1, image.ActualWidth);
 
-        ApplySize(image, width, width * height);
+        ApplySize(image, width, width * aspect);
     }
 
     private void SaveImage(BitmapSource? source)
@@ -2289,7 +2284,7 @@ public partial class NoteWindow
         }
     }
 
-    // ---- Public helpers for the tray menu ------------------------------------
+    // ---- Public helpers for other windows and services ------------------------
 
     /// <summary>
     /// Inserts plain text at the caret, with line breaks normalized.
