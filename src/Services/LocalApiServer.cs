@@ -23,29 +23,29 @@ namespace Notizi.Services
     /// Lokaler HTTP-Server auf 127.0.0.1 mit Token-Kopplung.
     /// Schnittstellen: /ping, /pair, /note, /screenshot, /open.
     /// </summary>
-    public sealed class LocalApiServer : System.IDisposable
+    public sealed class LocalApiServer : IDisposable
     {
         private const string TokenHeader = "x-notizi-token";
 
-        private static System.DateTime _pairingOpenUntil = System.DateTime.MinValue;
+        private static DateTime _pairingOpenUntil = DateTime.MinValue;
 
-        private System.Net.Sockets.TcpListener? _listener;
-        private System.Threading.CancellationTokenSource? _cancellation;
+        private TcpListener? _listener;
+        private CancellationTokenSource? _cancellation;
 
         public bool IsRunning { get; private set; }
         public string? LastError { get; private set; }
 
-        public static bool PairingOpen => System.DateTime.UtcNow < _pairingOpenUntil;
-        public static System.TimeSpan PairingRemaining => PairingOpen ? _pairingOpenUntil - System.DateTime.UtcNow : System.TimeSpan.Zero;
+        public static bool PairingOpen => DateTime.UtcNow < _pairingOpenUntil;
+        public static TimeSpan PairingRemaining => PairingOpen ? _pairingOpenUntil - DateTime.UtcNow : TimeSpan.Zero;
 
-        public static void OpenPairingWindow(System.TimeSpan duration)
+        public static void OpenPairingWindow(TimeSpan duration)
         {
-            _pairingOpenUntil = System.DateTime.UtcNow + duration;
+            _pairingOpenUntil = DateTime.UtcNow + duration;
         }
 
         public static void ClosePairingWindow()
         {
-            _pairingOpenUntil = System.DateTime.MinValue;
+            _pairingOpenUntil = DateTime.MinValue;
         }
 
         public void Start()
@@ -54,15 +54,15 @@ namespace Notizi.Services
             if (!AppSettings.Current.LocalApiEnabled) return;
             try
             {
-                _cancellation = new System.Threading.CancellationTokenSource();
-                _listener = new System.Net.Sockets.TcpListener(
-                    System.Net.IPAddress.Loopback, AppSettings.Current.LocalApiPort);
+                _cancellation = new CancellationTokenSource();
+                _listener = new TcpListener(
+                    IPAddress.Loopback, AppSettings.Current.LocalApiPort);
                 _listener.Start();
                 IsRunning = true;
                 LastError = null;
-                System.Threading.Tasks.Task.Run(() => AcceptLoopAsync(_cancellation.Token));
+                Task.Run(() => AcceptLoopAsync(_cancellation.Token));
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 IsRunning = false;
                 LastError = ex.Message;
@@ -80,16 +80,16 @@ namespace Notizi.Services
 
         public void Dispose() => Stop();
 
-        private async System.Threading.Tasks.Task AcceptLoopAsync(System.Threading.CancellationToken token)
+        private async Task AcceptLoopAsync(CancellationToken token)
         {
             var listener = _listener;
             if (listener is null) return;
             while (!token.IsCancellationRequested)
             {
-                System.Net.Sockets.TcpClient client;
+                TcpClient client;
                 try { client = await listener.AcceptTcpClientAsync(token); }
                 catch { return; }
-                _ = System.Threading.Tasks.Task.Run(async () =>
+                _ = Task.Run(async () =>
                 {
                     using (client)
                     {
@@ -100,7 +100,7 @@ namespace Notizi.Services
             }
         }
 
-        private static async System.Threading.Tasks.Task HandleAsync(System.Net.Sockets.TcpClient client)
+        private static async Task HandleAsync(TcpClient client)
         {
             using var stream = client.GetStream();
             client.ReceiveTimeout = 10000;
@@ -115,15 +115,15 @@ namespace Notizi.Services
 
             // /ping bleibt ohne Kopplung lesbar (zeigt Status fuer die Erweiterung),
             // leakt aber keine Notizen.
-            if (path.StartsWith("/ping", System.StringComparison.OrdinalIgnoreCase))
+            if (path.StartsWith("/ping", StringComparison.OrdinalIgnoreCase))
             {
                 headers.TryGetValue(TokenHeader, out var token);
                 var pairedClient = FindClient(token);
                 await WriteJsonAsync(stream, 200, new
                 {
                     app = "notizi",
-                    version = "1.3.0",
-                    build = "2026-12-10.1",
+                    version = BuildInfo.Version,
+                    build = BuildInfo.Build,
                     paired = pairedClient is not null,
                     client = pairedClient?.Name,
                     profile = DatabaseManager.ActiveProfile.Name,
@@ -132,13 +132,13 @@ namespace Notizi.Services
                 return;
             }
 
-            if (path.StartsWith("/pair", System.StringComparison.OrdinalIgnoreCase) && method == "POST")
+            if (path.StartsWith("/pair", StringComparison.OrdinalIgnoreCase) && method == "POST")
             {
                 await HandlePairingAsync(stream, body);
                 return;
             }
 
-            if (path.StartsWith("/open", System.StringComparison.OrdinalIgnoreCase) && method == "POST")
+            if (path.StartsWith("/open", StringComparison.OrdinalIgnoreCase) && method == "POST")
             {
                 headers.TryGetValue(TokenHeader, out var token);
                 if (FindClient(token) is null) { await WriteJsonAsync(stream, 401, new { error = "Nicht gekoppelt." }); return; }
@@ -147,26 +147,26 @@ namespace Notizi.Services
                     OpenNote(body);
                     await WriteJsonAsync(stream, 200, new { ok = true });
                 }
-                catch (System.Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
+                catch (Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
                 return;
             }
 
-            if (path.StartsWith("/screenshot", System.StringComparison.OrdinalIgnoreCase) && method == "POST")
+            if (path.StartsWith("/screenshot", StringComparison.OrdinalIgnoreCase) && method == "POST")
             {
                 headers.TryGetValue(TokenHeader, out var token);
                 var pairedClient = FindClient(token);
                 if (pairedClient is null) { await WriteJsonAsync(stream, 401, new { error = "Nicht gekoppelt." }); return; }
-                pairedClient.LastUsedUtc = System.DateTime.UtcNow;
+                pairedClient.LastUsedUtc = DateTime.UtcNow;
                 try
                 {
                     OpenInEditor(body);
                     await WriteJsonAsync(stream, 200, new { ok = true });
                 }
-                catch (System.Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
+                catch (Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
                 return;
             }
 
-            if (path.StartsWith("/note", System.StringComparison.OrdinalIgnoreCase) && method == "POST")
+            if (path.StartsWith("/note", StringComparison.OrdinalIgnoreCase) && method == "POST")
             {
                 headers.TryGetValue(TokenHeader, out var token);
                 var pairedClient = FindClient(token);
@@ -175,13 +175,13 @@ namespace Notizi.Services
                     await WriteJsonAsync(stream, 401, new { error = "Nicht gekoppelt. In notizi unter Einstellungen die Kopplung freigeben." });
                     return;
                 }
-                pairedClient.LastUsedUtc = System.DateTime.UtcNow;
+                pairedClient.LastUsedUtc = DateTime.UtcNow;
                 try
                 {
                     var id = CreateNoteFromRequest(body);
                     await WriteJsonAsync(stream, 200, new { ok = true, id, profile = DatabaseManager.ActiveProfile.Name });
                 }
-                catch (System.Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
+                catch (Exception ex) { await WriteJsonAsync(stream, 500, new { error = ex.Message }); }
                 return;
             }
 
@@ -191,10 +191,10 @@ namespace Notizi.Services
         private static PairedClient? FindClient(string? token)
         {
             if (string.IsNullOrWhiteSpace(token)) return null;
-            return AppSettings.Current.PairedClients.FirstOrDefault(c => string.Equals(c.Token, token, System.StringComparison.Ordinal));
+            return AppSettings.Current.PairedClients.FirstOrDefault(c => string.Equals(c.Token, token, StringComparison.Ordinal));
         }
 
-        private static async System.Threading.Tasks.Task HandlePairingAsync(System.Net.Sockets.NetworkStream stream, string body)
+        private static async Task HandlePairingAsync(NetworkStream stream, string body)
         {
             if (!AppSettings.Current.LocalApiEnabled)
             {
@@ -225,19 +225,18 @@ namespace Notizi.Services
                 return;
             }
 
-            var token = System.Guid.NewGuid().ToString("N") + System.Guid.NewGuid().ToString("N");
+            var token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
             Application.Current.Dispatcher.Invoke(() =>
             {
                 AppSettings.Current.PairedClients.RemoveAll(c => c.Id == id);
                 AppSettings.Current.PairedClients.Add(new PairedClient
                 {
-                    Id = id, Name = name, Token = token, PairedUtc = System.DateTime.UtcNow
+                    Id = id, Name = name, Token = token, PairedUtc = DateTime.UtcNow
                 });
                 AppSettings.Current.Save();
             });
             ClosePairingWindow();
             await WriteJsonAsync(stream, 200, new { paired = true, token });
-            return;
         }
 
         private static bool _dialogOpen;
@@ -259,7 +258,7 @@ namespace Notizi.Services
         // HTTP
         // ------------------------------------------------------------------
 
-        private static async System.Threading.Tasks.Task<(string? RequestLine, System.Collections.Generic.Dictionary<string, string> Headers, string Body)> ReadRequestAsync(System.Net.Sockets.NetworkStream stream)
+        private static async Task<(string? RequestLine, Dictionary<string, string> Headers, string Body)> ReadRequestAsync(NetworkStream stream)
         {
             var buffer = new MemoryStream();
             var chunk = new byte[8192];
@@ -276,7 +275,7 @@ namespace Notizi.Services
             var all = buffer.ToArray();
             var headerText = Encoding.UTF8.GetString(all, 0, headerEnd);
             var lines = headerText.Split("\r\n");
-            var headers = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var line in lines.Skip(1))
             {
                 var idx = line.IndexOf(':');
@@ -304,10 +303,10 @@ namespace Notizi.Services
             return -1;
         }
 
-        private static System.Threading.Tasks.Task WriteJsonAsync(System.Net.Sockets.NetworkStream stream, int status, object payload)
-            => WriteAsync(stream, status, System.Text.Json.JsonSerializer.Serialize(payload));
+        private static Task WriteJsonAsync(NetworkStream stream, int status, object payload)
+            => WriteAsync(stream, status, JsonSerializer.Serialize(payload));
 
-        private static async System.Threading.Tasks.Task WriteAsync(System.Net.Sockets.NetworkStream stream, int status, string? json)
+        private static async Task WriteAsync(NetworkStream stream, int status, string? json)
         {
             var body = Encoding.UTF8.GetBytes(json ?? string.Empty);
             var header = new StringBuilder();
@@ -339,7 +338,7 @@ namespace Notizi.Services
             var url = Read(root, "url");
             var image = Read(root, "image");
             var color = Read(root, "color");
-            System.Text.Json.JsonElement? blocks = root.TryGetProperty("blocks", out var b) && b.ValueKind == System.Text.Json.JsonValueKind.Array ? b.Clone() : null;
+            JsonElement? blocks = root.TryGetProperty("blocks", out var b) && b.ValueKind == JsonValueKind.Array ? b.Clone() : null;
 
             return Application.Current.Dispatcher.Invoke(() => BuildNote(title, text, url, image, color, blocks));
         }
@@ -349,23 +348,23 @@ namespace Notizi.Services
         {
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
-            var image = DecodeImage(Read(root, "image")) ?? throw new System.InvalidOperationException("Kein gültiges Bild übermittelt.");
+            var image = DecodeImage(Read(root, "image")) ?? throw new InvalidOperationException("Kein gültiges Bild übermittelt.");
             var title = Read(root, "title");
             var url = Read(root, "url");
-            _ = Application.Current.Dispatcher.BeginInvoke(new System.Action(() => ScreenshotService.EditExternalImage(image, title, url)), System.Windows.Threading.DispatcherPriority.Background);
+            _ = Application.Current.Dispatcher.BeginInvoke(new Action(() => ScreenshotService.EditExternalImage(image, title, url)), System.Windows.Threading.DispatcherPriority.Background);
         }
 
         private static void OpenNote(string body)
         {
             using var doc = JsonDocument.Parse(body);
             if (!doc.RootElement.TryGetProperty("id", out var idElement))
-                throw new System.InvalidOperationException("Keine Notiz-Kennung übermittelt.");
+                throw new InvalidOperationException("Keine Notiz-Kennung übermittelt.");
 
             var id = idElement.ValueKind switch
             {
-                System.Text.Json.JsonValueKind.String when long.TryParse(idElement.GetString(), out var parsed) => parsed,
-                System.Text.Json.JsonValueKind.Number => idElement.GetInt64(),
-                _ => throw new System.InvalidOperationException("Ungültige Notiz-Kennung.")
+                JsonValueKind.String when long.TryParse(idElement.GetString(), out var parsed) => parsed,
+                JsonValueKind.Number => idElement.GetInt64(),
+                _ => throw new InvalidOperationException("Ungültige Notiz-Kennung.")
             };
 
             Application.Current.Dispatcher.Invoke(() =>
@@ -380,10 +379,10 @@ namespace Notizi.Services
             });
         }
 
-        private static string? Read(System.Text.Json.JsonElement root, string name)
-            => root.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : null;
+        private static string? Read(JsonElement root, string name)
+            => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
-        private static long BuildNote(string? title, string? text, string? url, string? image, string? color, System.Text.Json.JsonElement? blocks = null)
+        private static long BuildNote(string? title, string? text, string? url, string? image, string? color, JsonElement? blocks = null)
         {
             var document = new FlowDocument
             {
@@ -405,12 +404,12 @@ namespace Notizi.Services
             var decoded = DecodeImage(image);
             if (decoded is not null)
             {
-                double width = System.Math.Min(decoded.PixelWidth, 520);
+                double width = Math.Min(decoded.PixelWidth, 520);
                 var picture = new Image
                 {
                     Source = decoded,
                     Width = width,
-                    Height = width * decoded.PixelHeight / System.Math.Max(1, decoded.PixelWidth),
+                    Height = width * decoded.PixelHeight / Math.Max(1, decoded.PixelWidth),
                     Stretch = MediaStretch.Uniform
                 };
                 document.Blocks.Add(new Paragraph(new InlineUIContainer(picture))
@@ -436,7 +435,7 @@ namespace Notizi.Services
             string rtf;
             using (var ms = new MemoryStream())
             {
-                range.Save(ms, System.Windows.DataFormats.Rtf);
+                range.Save(ms, DataFormats.Rtf);
                 rtf = Encoding.UTF8.GetString(ms.ToArray());
             }
             var plain = range.Text ?? string.Empty;
@@ -445,7 +444,7 @@ namespace Notizi.Services
                 ? (plain.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "Aus dem Browser")
                 : title.Trim();
 
-            var note = new Models.Note
+            var note = new Note
             {
                 Title = displayTitle.Length > 60 ? displayTitle[..60] + "…" : displayTitle,
                 CustomTitle = displayTitle.Length > 60 ? displayTitle[..60] + "…" : displayTitle,
@@ -469,7 +468,7 @@ namespace Notizi.Services
         }
 
         /// <summary>übersetzt die strukturierten Block-Elemente der Browser-Erweiterung in den Editor-Flow-Document.</summary>
-        private static void AppendBlocks(FlowDocument document, System.Text.Json.JsonElement blocks)
+        private static void AppendBlocks(FlowDocument document, JsonElement blocks)
         {
             var baseFontSize = AppSettings.Current.EditorFontSize;
 
@@ -481,12 +480,12 @@ namespace Notizi.Services
                 switch (type)
                 {
                     case "heading":
-                        var level = block.TryGetProperty("level", out var lv) && lv.ValueKind == System.Text.Json.JsonValueKind.Number ? lv.GetInt32() : 2;
-                        level = System.Math.Clamp(level, 1, 6);
+                        var level = block.TryGetProperty("level", out var lv) && lv.ValueKind == JsonValueKind.Number ? lv.GetInt32() : 2;
+                        level = Math.Clamp(level, 1, 6);
                         document.Blocks.Add(new Paragraph(new Run(text))
                         {
                             FontWeight = FontWeights.Bold,
-                            FontSize = baseFontSize + System.Math.Max(0, 6 - level * 1.1),
+                            FontSize = baseFontSize + Math.Max(0, 6 - level * 1.1),
                             Margin = new Thickness(0, level <= 2 ? 12 : 9, 0, 4)
                         });
                         break;
@@ -518,7 +517,7 @@ namespace Notizi.Services
                         {
                             FontSize = baseFontSize - 2,
                             FontStyle = FontStyles.Italic,
-                            Foreground = System.Windows.Media.Brushes.Gray,
+                            Foreground = Brushes.Gray,
                             Margin = new Thickness(0, 0, 0, 8)
                         });
                         break;
@@ -533,14 +532,14 @@ namespace Notizi.Services
                         break;
 
                     case "list":
-                        var ordered = block.TryGetProperty("ordered", out var o) && o.ValueKind == System.Text.Json.JsonValueKind.True;
+                        var ordered = block.TryGetProperty("ordered", out var o) && o.ValueKind == JsonValueKind.True;
                         var list = new List
                         {
                             MarkerStyle = ordered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc,
                             Margin = new Thickness(0, 2, 0, 8),
                             Padding = new Thickness(20, 0, 0, 0)
                         };
-                        if (block.TryGetProperty("items", out var items) && items.ValueKind == System.Text.Json.JsonValueKind.Array)
+                        if (block.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array)
                         {
                             foreach (var item in items.EnumerateArray())
                             {
@@ -556,12 +555,12 @@ namespace Notizi.Services
                     case "image":
                         var decoded = DecodeImage(Read(block, "data"));
                         if (decoded is null) break;
-                        var width = System.Math.Min(decoded.PixelWidth, 520);
+                        var width = Math.Min(decoded.PixelWidth, 520);
                         var picture = new Image
                         {
                             Source = decoded,
                             Width = width,
-                            Height = width * decoded.PixelHeight / System.Math.Max(1, decoded.PixelWidth),
+                            Height = width * decoded.PixelHeight / Math.Max(1, decoded.PixelWidth),
                             Stretch = MediaStretch.Uniform,
                             ToolTip = Read(block, "alt")
                         };
@@ -583,10 +582,10 @@ namespace Notizi.Services
             {
                 var base64 = dataUrl;
                 var comma = base64.IndexOf(',');
-                if (base64.StartsWith("data:", System.StringComparison.OrdinalIgnoreCase) && comma > 0)
+                if (base64.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && comma > 0)
                     base64 = base64[(comma + 1)..];
 
-                var bytes = System.Convert.FromBase64String(base64);
+                var bytes = Convert.FromBase64String(base64);
                 using var ms = new MemoryStream(bytes);
                 var image = new BitmapImage();
                 image.BeginInit();

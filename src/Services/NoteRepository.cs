@@ -205,8 +205,8 @@ END;");
                 IsOpen = r.GetInt64(10) != 0,
                 CreatedUtc = ParseUtc(r.GetString(11)),
                 ModifiedUtc = ParseUtc(r.GetString(12)),
-                DeletedUtc = r.IsDBNull(13) ? (DateTime?)null : ParseUtc(r.GetString(13)),
-                ArchivedUtc = r.IsDBNull(14) ? (DateTime?)null : ParseUtc(r.GetString(14)),
+                DeletedUtc = r.IsDBNull(13) ? null : ParseUtc(r.GetString(13)),
+                ArchivedUtc = r.IsDBNull(14) ? null : ParseUtc(r.GetString(14)),
                 CustomTitle = r.IsDBNull(15) ? null : r.GetString(15),
                 Xaml = r.IsDBNull(16) ? null : (byte[])r["xaml"],
                 AttachmentCount = r.GetInt32(17),
@@ -257,12 +257,7 @@ END;");
         {
             using SqliteConnection c = Open();
             using SqliteCommand cmd = c.CreateCommand();
-            cmd.CommandText = @"SELECT 
-    n.id, n.title, n.rtf, n.plain, n.color, n.pos_x, n.pos_y, n.width, n.height,
-    n.always_on_top, n.is_open, n.created_utc, n.modified_utc, n.deleted_utc, n.archived_utc,
-    n.title_custom, n.xaml,
-    (SELECT COUNT(*) FROM attachments a WHERE a.note_id = n.id) AS att_count,
-    (SELECT COUNT(*) FROM note_sources s WHERE s.note_id = n.id) AS src_count FROM notes n
+            cmd.CommandText = $@"SELECT {NoteColumns} FROM notes n
                                  WHERE n.deleted_utc IS NULL AND n.archived_utc IS NULL AND n.is_open = 1
                                  ORDER BY n.modified_utc ASC;";
             var list = new List<Note>();
@@ -278,12 +273,7 @@ END;");
         {
             using SqliteConnection c = Open();
             using SqliteCommand cmd = c.CreateCommand();
-            cmd.CommandText = @"SELECT 
-    n.id, n.title, n.rtf, n.plain, n.color, n.pos_x, n.pos_y, n.width, n.height,
-    n.always_on_top, n.is_open, n.created_utc, n.modified_utc, n.deleted_utc, n.archived_utc,
-    n.title_custom, n.xaml,
-    (SELECT COUNT(*) FROM attachments a WHERE a.note_id = n.id) AS att_count,
-    (SELECT COUNT(*) FROM note_sources s WHERE s.note_id = n.id) AS src_count FROM notes n WHERE n.id = $id;";
+            cmd.CommandText = $@"SELECT {NoteColumns} FROM notes n WHERE n.id = $id;";
             cmd.Parameters.AddWithValue("$id", id);
             using SqliteDataReader r = cmd.ExecuteReader();
             return r.Read() ? ReadNote(r) : null;
@@ -557,7 +547,7 @@ SELECT last_insert_rowid();";
 
         private string UniqueFileName(long noteId, string fileName)
         {
-            var existing = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (SqliteConnection c = Open())
             using (SqliteCommand cmd = c.CreateCommand())
             {
