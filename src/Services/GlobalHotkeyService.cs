@@ -40,11 +40,11 @@ public sealed class GlobalHotkeyService : IDisposable
         Unregister();
         Failed.Clear();
 
-        var s = AppSettings.Current;
-        if (!s.HotkeysEnabled) return;
-        Register(s.HotkeyNewNote, () => NoteWindowManager.CreateNote());
-        Register(s.HotkeyOverview, () => TrayIconService.Instance?.ShowOverview());
-        Register(s.HotkeyScreenshot, ScreenshotService.CaptureAndHandle);
+        var settings = AppSettings.Current;
+        if (!settings.HotkeysEnabled) return;
+        Register(settings.HotkeyNewNote, () => NoteWindowManager.CreateNote());
+        Register(settings.HotkeyOverview, () => TrayIconService.Instance?.ShowOverview());
+        Register(settings.HotkeyScreenshot, ScreenshotService.CaptureAndHandle);
     }
 
     private void Register(string combination, Action action)

@@ -87,7 +87,7 @@ public static class NoteTasks
     public static bool IsTaskLine(string line) => !string.IsNullOrEmpty(line) && Line.IsMatch(line);
 
     /// <summary>Gets all checkboxes from the text, in document order.</summary>
-    public static List<NoteTask> Extract(Models.Note note, NoteView origin)
+    public static List<NoteTask> Extract(Note note, NoteView origin)
     {
         List<NoteTask> tasks = [];
         if (string.IsNullOrEmpty(note.Plain)) return tasks;
@@ -118,7 +118,7 @@ public static class NoteTasks
     }
 
     /// <summary>Number of checkboxes in the text.</summary>
-    public static int Count(Models.Note note, bool onlyOpen = false)
+    public static int Count(Note note, bool onlyOpen = false)
     {
         if (string.IsNullOrEmpty(note.Plain)) return 0;
         int count = 0;
@@ -135,7 +135,7 @@ public static class NoteTasks
     /// <summary>
     /// Changes the entry no. <paramref name="index"/> (open ↔ done) in the note body and saves it. Returns <c>true</c> when something changed.
     /// </summary>
-    public static bool Toggle(Models.Note note, int index, NoteRepository repository)
+    public static bool Toggle(Note note, int index, NoteRepository repository)
     {
         FlowDocument? doc = Load(note);
         if (doc == null) return false;
@@ -241,7 +241,7 @@ public static class NoteTasks
 
     // ── Serialize (XAML primary, RTF fallback) ──────────────
 
-    private static FlowDocument? Load(Models.Note note)
+    private static FlowDocument? Load(Note note)
     {
         FlowDocument doc = new FlowDocument();
         TextRange range = new(doc.ContentStart, doc.ContentEnd);
@@ -267,7 +267,7 @@ public static class NoteTasks
         return null;
     }
 
-    private static void Store(Models.Note note, FlowDocument document)
+    private static void Store(Note note, FlowDocument document)
     {
         TextRange range = new(document.ContentStart, document.ContentEnd);
         using MemoryStream ms = new();

@@ -44,7 +44,7 @@ public static class NoteWindowManager
 
     public static void RestoreOpenNotes()
     {
-        foreach (Models.Note note in DatabaseManager.Current.GetOpenNotes())
+        foreach (Note note in DatabaseManager.Current.GetOpenNotes())
             Show(note);
     }
 
@@ -53,7 +53,7 @@ public static class NoteWindowManager
     /// </summary>
     public static NoteWindow CreateNote(string? initialText = null, NoteWindow? nextTo = null)
     {
-        Models.Note note = new()
+        Note note = new()
         {
             Color = nextTo?.NoteColor ?? AppSettings.Current.DefaultNoteColor,
             Width = 320,
@@ -81,8 +81,8 @@ public static class NoteWindowManager
     {
         if (origin == null)
         {
-            double o = Windows.Count % 10 * 26;
-            return new Point(120 + o, 120 + o);
+            double offset = Windows.Count % 10 * 26;
+            return new Point(120 + offset, 120 + offset);
         }
 
         Rect screen = ScreenBoundsOf(origin);
@@ -91,8 +91,8 @@ public static class NoteWindowManager
         Point right = new(origin.Left + origin.Width + 12, origin.Top);
         if (Fits(right, width, height, screen) && IsFree(right, width, height)) return right;
 
-        Point behind = new(origin.Left - width - 12, origin.Top);
-        if (Fits(behind, width, height, screen) && IsFree(behind, width, height)) return behind;
+        Point left = new(origin.Left - width - 12, origin.Top);
+        if (Fits(left, width, height, screen) && IsFree(left, width, height)) return left;
 
         return Clamp(new Point(origin.Left + 34, origin.Top + 34), width, height, screen);
     }
@@ -100,9 +100,9 @@ public static class NoteWindowManager
     private static Rect ScreenBoundsOf(Window window)
     {
         System.Drawing.Rectangle raw = Screen.FromHandle(new WindowInteropHelper(window).Handle).WorkingArea;
-        double dpiX = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice.M11 ?? 1;
-        double dpiY = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice.M22 ?? 1;
-        return new Rect(raw.Left / dpiX, raw.Top / dpiY, raw.Width / dpiX, raw.Height / dpiY);
+        double scaleX = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice.M11 ?? 1;
+        double scaleY = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice.M22 ?? 1;
+        return new Rect(raw.Left / scaleX, raw.Top / scaleY, raw.Width / scaleX, raw.Height / scaleY);
     }
 
     private static bool Fits(Point position, double width, double height, Rect screen) =>
@@ -126,7 +126,7 @@ public static class NoteWindowManager
         new(Math.Clamp(position.X, screen.Left, Math.Max(screen.Left, screen.Right - width)),
             Math.Clamp(position.Y, screen.Top, Math.Max(screen.Top, screen.Bottom - height)));
 
-    public static NoteWindow Show(Models.Note note)
+    public static NoteWindow Show(Note note)
     {
         if (Windows.TryGetValue(note.Id, out NoteWindow? existing))
         {
@@ -178,7 +178,7 @@ public static class NoteWindowManager
             return;
         }
 
-        Models.Note? note = DatabaseManager.Current.GetNote(id);
+        Note? note = DatabaseManager.Current.GetNote(id);
         if (note == null) return;
         note.IsOpen = true;
         DatabaseManager.Current.SetOpen(id, true);

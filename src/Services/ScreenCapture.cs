@@ -39,10 +39,10 @@ public static class ScreenCapture
     /// <summary>Virtuelle Bildschirmfläche in physischen Pixeln.</summary>
     public static Rectangle VirtualScreen =>
         new(
-            x: (int)GetSystemMetrics(SmXVirtualScreen),
-            y: (int)GetSystemMetrics(SmYVirtualScreen),
-            width: (int)GetSystemMetrics(SmCxVirtualScreen),
-            height: (int)GetSystemMetrics(SmCyVirtualScreen));
+            x: GetSystemMetrics(SmXVirtualScreen),
+            y: GetSystemMetrics(SmYVirtualScreen),
+            width: GetSystemMetrics(SmCxVirtualScreen),
+            height: GetSystemMetrics(SmCyVirtualScreen));
 
     /// <summary>Den gesamten virtuellen Desktop als physisch exaktes Bild.</summary>
     public static BitmapSource CaptureVirtualScreen()
@@ -116,7 +116,7 @@ public static class ScreenCapture
     /// <summary>Ein Bild als PNG kodieren (ohne Skalierung).</summary>
     public static byte[] ToPngBytes(BitmapSource source)
     {
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+        var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(source));
 
         using var stream = new System.IO.MemoryStream();

@@ -47,7 +47,7 @@ public sealed class TrayIconService : IDisposable
     public void RefreshMenu()
     {
         if (_icon is null) return;
-        _icon.Text = Truncate($"notizi 1.3.0 – {DatabaseManager.ActiveProfile.Name}", 63);
+        _icon.Text = Truncate($"notizi {BuildInfo.Version} – {DatabaseManager.ActiveProfile.Name}", 63);
 
         var menu = new WinForms.ContextMenuStrip { ShowImageMargin = false };
 
@@ -63,14 +63,13 @@ public sealed class TrayIconService : IDisposable
         var dbMenu = new WinForms.ToolStripMenuItem("Datenbank");
         foreach (var profile in AppSettings.Current.Profiles)
         {
-            var captured = profile; // for closure
             var item = new WinForms.ToolStripMenuItem(profile.Name)
             {
                 Checked = profile.Id == AppSettings.Current.ActiveProfileId,
                 CheckOnClick = false,
                 ToolTipText = profile.Path
             };
-            item.Click += (_, _) => SwitchDatabase(captured);
+            item.Click += (_, _) => SwitchDatabase(profile);
             dbMenu.DropDownItems.Add(item);
         }
         dbMenu.DropDownItems.Add(new WinForms.ToolStripSeparator());
