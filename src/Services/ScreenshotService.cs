@@ -145,7 +145,7 @@ public static class ScreenshotService
                 return;
             }
 
-            var data = new System.Windows.DataObject();
+            var data = new DataObject();
             data.SetImage(image);
             data.SetText(text);
             Clipboard.SetDataObject(data, copy: true);

@@ -102,7 +102,7 @@ public partial class ScreenshotEditorWindow : Window
         }
     }
 
-    private double Thickness => ThicknessSlider.Value;
+    private double StrokeWidth => ThicknessSlider.Value;
 
     private void Surface_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
@@ -115,7 +115,7 @@ public partial class ScreenshotEditorWindow : Window
             var line = new Polyline
             {
                 Stroke = new SolidColorBrush(_color),
-                StrokeThickness = Math.Max(6, Thickness * 4),
+                StrokeThickness = Math.Max(6, StrokeWidth * 4),
                 StrokeLineJoin = PenLineJoin.Round,
                 StrokeStartLineCap = PenLineCap.Round,
                 StrokeEndLineCap = PenLineCap.Round,
@@ -192,7 +192,7 @@ public partial class ScreenshotEditorWindow : Window
             Width = rect.Width,
             Height = rect.Height,
             Stroke = new SolidColorBrush(_color),
-            StrokeThickness = Math.Max(1, Thickness),
+            StrokeThickness = Math.Max(1, StrokeWidth),
             Fill = Brushes.Transparent
         };
         Canvas.SetLeft(shape, rect.X);
@@ -206,7 +206,7 @@ public partial class ScreenshotEditorWindow : Window
         double length = Math.Sqrt(dx * dx + dy * dy);
         if (length < 6) return null;
 
-        double head = Math.Max(12, Thickness * 4.5);
+        double head = Math.Max(12, StrokeWidth * 4.5);
         double ux = dx / length, uy = dy / length;
         var headBase = new Point(to.X - ux * head * 0.85, to.Y - uy * head * 0.85);
         double wingX = -uy * head * 0.45, wingY = ux * head * 0.45;
@@ -224,16 +224,15 @@ public partial class ScreenshotEditorWindow : Window
         }
         figure.Freeze();
 
-        var path = new Path
+        return new Path
         {
             Data = figure,
             Stroke = new SolidColorBrush(_color),
             Fill = new SolidColorBrush(_color),
-            StrokeThickness = Math.Max(1, Thickness),
+            StrokeThickness = Math.Max(1, StrokeWidth),
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round
         };
-        return path;
     }
 
     /// <summary>
@@ -299,13 +298,13 @@ public partial class ScreenshotEditorWindow : Window
 
     private void UpdateInfo()
     {
-        string dimensions = $"{_original.PixelWidth} × {_original.PixelHeight} Pixel";
+        string info = $"{_original.PixelWidth} × {_original.PixelHeight} Pixel";
         if (!string.IsNullOrWhiteSpace(RecognizedText))
         {
             int lines = RecognizedText.Split('\n').Count(l => l.Trim().Length > 0);
-            dimensions += $"  ·  {lines} {(lines == 1 ? "Textzeile" : "Textzeilen")} erkannt, wird in die Notiz übernommen";
+            info += $"  ·  {lines} {(lines == 1 ? "Textzeile" : "Textzeilen")} erkannt, wird in die Notiz übernommen";
         }
-        InfoText.Text = dimensions;
+        InfoText.Text = info;
     }
 
     private void BtnOcr_Click(object sender, RoutedEventArgs e)
@@ -378,13 +377,13 @@ public partial class ScreenshotEditorWindow : Window
 }
 
 /// <summary>
-/// What happens to the screenshot after editing.
+/// Result of a capture: the chosen action, the image and the recognised text.
 /// </summary>
 public sealed class ScreenshotResult
 {
     public ScreenshotAction Action { get; init; }
 
-    /// <summary>The annotated screenshot.</summary>
+    /// <summary>The captured screenshot, annotated if it was edited.</summary>
     public BitmapSource? Image { get; init; }
 
     /// <summary>

@@ -164,7 +164,7 @@ public partial class ScreenshotOverlay : Window
     }
 
     // Selection is in WPF units; the bitmap is in physical pixels.
-    private System.Windows.Int32Rect ToPixelRect(Rect rect)
+    private Int32Rect ToPixelRect(Rect rect)
     {
         double scaleX = _screen.PixelWidth / Math.Max(1, RootGrid.ActualWidth);
         double scaleY = _screen.PixelHeight / Math.Max(1, RootGrid.ActualHeight);
@@ -176,7 +176,7 @@ public partial class ScreenshotOverlay : Window
         y = Math.Clamp(y, 0, _screen.PixelHeight - 1);
         width = Math.Clamp(width, 1, _screen.PixelWidth - x);
         height = Math.Clamp(height, 1, _screen.PixelHeight - y);
-        return new System.Windows.Int32Rect(x, y, width, height);
+        return new Int32Rect(x, y, width, height);
     }
 
     private BitmapSource CropSelection()
@@ -225,13 +225,13 @@ public partial class ScreenshotOverlay : Window
     {
         string wanted = AppSettings.Current.ScreenshotDefaultAction;
         var buttons = new[] { BtnEdit, BtnClipboard, BtnCurrentNote, BtnNewNote, BtnSaveAs };
-        WpfButton? def = buttons.FirstOrDefault(b => (string?)b.Tag == wanted);
+        WpfButton? defaultButton = buttons.FirstOrDefault(b => (string?)b.Tag == wanted);
 
         // Move it to the front of the row.
-        if (def?.Parent is Panel panel && panel.Children.IndexOf(def) > 0)
+        if (defaultButton?.Parent is Panel panel && panel.Children.IndexOf(defaultButton) > 0)
         {
-            panel.Children.Remove(def);
-            panel.Children.Insert(0, def);
+            panel.Children.Remove(defaultButton);
+            panel.Children.Insert(0, defaultButton);
         }
 
         foreach (var button in buttons)
