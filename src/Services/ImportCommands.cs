@@ -62,7 +62,7 @@ public static class ImportCommands
         return notes > 0;
     }
 
-    public static bool ImportOneFile(Window? owner)
+    public static bool ImportOneNote(Window? owner)
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {

@@ -81,7 +81,7 @@ public sealed class TrayIconService : IDisposable
         import.DropDownItems.Add("Markdown importieren…", null,
             (_, _) => ImportCommands.ImportFiles(_overview?.IsLoaded == true ? _overview : null));
         import.DropDownItems.Add("OneNote-Datei importieren…", null,
-            (_, _) => ImportCommands.ImportOneFile(_overview?.IsLoaded == true ? _overview : null));
+            (_, _) => ImportCommands.ImportOneNote(_overview?.IsLoaded == true ? _overview : null));
         menu.Items.Add(import);
 
         menu.Items.Add("Einstellungen…", null,

@@ -82,18 +82,18 @@ public sealed class DatabasesWindow : Window
         _list.Items.Clear();
         foreach (var p in AppSettings.Current.Profiles)
         {
-            var text = new StackPanel { Margin = new Thickness(2, 3, 2, 3) };
-            text.Children.Add(new TextBlock
+            var entry = new StackPanel { Margin = new Thickness(2, 3, 2, 3) };
+            entry.Children.Add(new TextBlock
             {
                 Text = p.IsActive ? p.Name + "  (aktiv)" : p.Name,
                 FontWeight = p.IsActive ? FontWeights.SemiBold : FontWeights.Normal,
             });
-            text.Children.Add(new TextBlock
+            entry.Children.Add(new TextBlock
             {
                 Text = p.Path, FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis,
                 Foreground = new SolidColorBrush(Color.FromRgb(0x88, 0x88, 0x88)),
             });
-            _list.Items.Add(new ListBoxItem { Content = text, Tag = p, IsSelected = p.IsActive });
+            _list.Items.Add(new ListBoxItem { Content = entry, Tag = p, IsSelected = p.IsActive });
         }
         _remove.IsEnabled = AppSettings.Current.Profiles.Count > 1;
     }

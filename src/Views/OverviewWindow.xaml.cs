@@ -268,7 +268,7 @@ public partial class OverviewWindow : Window
 
     private void ApplyTaskFilters()
     {
-        // Die Aufgaben liegen im XAML der Notizen, nicht als Spalte in der
+        // Die Aufgaben liegen im Text der Notizen, nicht als Spalte in der
         // Datenbank – sie werden aus den geladenen Notizen herausgelesen.
         _tasks.Clear();
 
@@ -352,9 +352,8 @@ public partial class OverviewWindow : Window
 
         foreach (var color in colors)
         {
-            var captured = color;
-            int count = _allNotes.Count(n => NormalizeColor(n.Color) == captured);
-            bool active = _activeColors.Contains(captured);
+            int count = _allNotes.Count(n => NormalizeColor(n.Color) == color);
+            bool active = _activeColors.Contains(color);
 
             var border = new Border
             {
@@ -367,16 +366,16 @@ public partial class OverviewWindow : Window
                 BorderBrush = active
                     ? new SolidColorBrush(Color.FromRgb(0x22, 0x22, 0x22))
                     : new SolidColorBrush(Color.FromRgb(0xC0, 0xC0, 0xC0)),
-                ToolTip = $"{captured}  ·  {count} {(count == 1 ? "Notiz" : "Notizen")}"
+                ToolTip = $"{color}  ·  {count} {(count == 1 ? "Notiz" : "Notizen")}"
             };
 
-            try { border.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(captured)); }
+            try { border.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)); }
             catch { border.Background = Brushes.Transparent; }
 
             border.MouseLeftButtonUp += (_, _) =>
             {
-                if (!_activeColors.Add(captured))
-                    _activeColors.Remove(captured);
+                if (!_activeColors.Add(color))
+                    _activeColors.Remove(color);
                 _shownColors = new List<string>();
                 RebuildColorFilter();
                 ApplyFiltersAndSort();
@@ -690,9 +689,9 @@ public partial class OverviewWindow : Window
     {
         if (sender is not FrameworkElement { DataContext: NoteTask task }) return;
 
-        var open = NoteWindowManager.OpenWindows.FirstOrDefault(w => w.NoteId == task.NoteId);
-        bool ok = open != null
-            ? open.ToggleTask(task.Index)
+        var openWindow = NoteWindowManager.OpenWindows.FirstOrDefault(w => w.NoteId == task.NoteId);
+        bool ok = openWindow != null
+            ? openWindow.ToggleTask(task.Index)
             : (DatabaseManager.Current.GetNote(task.NoteId) is { } note
                 && NoteTasks.Toggle(note, task.Index, DatabaseManager.Current));
 
@@ -718,7 +717,7 @@ public partial class OverviewWindow : Window
 
     private void BtnImportOneNote_Click(object sender, RoutedEventArgs e)
     {
-        if (ImportCommands.ImportOneFile(this)) ReloadList();
+        if (ImportCommands.ImportOneNote(this)) ReloadList();
     }
 
     private void NoteList_ContextMenuOpening(object sender, ContextMenuEventArgs e)
@@ -827,7 +826,7 @@ public partial class OverviewWindow : Window
 
         if (note.Xaml is { Length: > 0 } xaml)
         {
-            using var stream = new MemoryStream(note.Xaml);
+            using var stream = new MemoryStream(xaml);
             range.Load(stream, DataFormats.XamlPackage);
         }
         else if (!string.IsNullOrWhiteSpace(note.Rtf))

@@ -27,7 +27,7 @@ public sealed class SettingsWindow : Window
     private readonly Button _pairButton;
     private readonly ListBox _pairedList;
     private System.Windows.Threading.DispatcherTimer? _pairTimer;
-    private readonly TextBox _hotkeyNew, _hotkeyList, _hotkeyShot;
+    private readonly TextBox _hotkeyNew, _hotkeyOverview, _hotkeyShot;
     private readonly CheckBox _hotkeysEnabled;
     private readonly TextBlock _hotkeyHint;
 
@@ -42,19 +42,19 @@ public sealed class SettingsWindow : Window
         Background = new SolidColorBrush(Color.FromRgb(0xF5, 0xF5, 0xF5));
         FontFamily = new FontFamily("Segoe UI");
         ShowInTaskbar = false;
-        Icon = Notizi.Services.IconFactory.AppIconSource;
+        Icon = IconFactory.AppIconSource;
 
         var root = new StackPanel { Margin = new Thickness(18) };
 
         // Fehlt die Bilddatei, bleibt der Kopf ohne Logo.
         try
         {
-            root.Children.Add(new System.Windows.Controls.Image
+            root.Children.Add(new Image
             {
                 Source = new System.Windows.Media.Imaging.BitmapImage(
                     new Uri("pack://application:,,,/logo.png")),
-                Height = 54, HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
-                Stretch = System.Windows.Media.Stretch.Uniform,
+                Height = 54, HorizontalAlignment = HorizontalAlignment.Left,
+                Stretch = Stretch.Uniform,
                 Margin = new Thickness(0, 0, 0, 6),
             });
         }
@@ -86,10 +86,8 @@ public sealed class SettingsWindow : Window
         _lastNote = new ComboBox();
         _lastNote.Items.Add("Im Infobereich weiterlaufen");
         _lastNote.Items.Add("Programm beenden");
-        // Die Standardeinstellung lässt das Programm enden, sobald die
-        // letzte Notiz zu ist. Nur der ausdrückliche Wert "false" bedeutet,
-        // dass Notizi im Infobereich weiterläuft.
-        _lastNote.SelectedIndex = AppSettings.Current.ExitWithLastNote == false ? 0 : 1;
+        // Standard: Notizi läuft im Infobereich weiter, wenn die letzte Notiz zu ist.
+        _lastNote.SelectedIndex = AppSettings.Current.ExitWithLastNote ? 1 : 0;
         root.Children.Add(Row("Letzte Notiz geschlossen", _lastNote));
         root.Children.Add(Hint("Beim Beenden sind auch die Tastenkombinationen und die Anbindung der Browser-Erweiterung weg – beides braucht ein laufendes Programm. Sind Übersicht oder Einstellungen noch offen, bleibt das Programm ohnehin geöffnet."));
 
@@ -183,7 +181,7 @@ public sealed class SettingsWindow : Window
         {
             Content = "Kopplung für 2 Minuten freigeben",
             MinWidth = 240, Padding = new Thickness(12, 5, 12, 5),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(4, 0, 0, 10),
         };
         _pairButton.Click += (_, _) => StartPairing();
@@ -196,7 +194,7 @@ public sealed class SettingsWindow : Window
         });
         _pairedList = new ListBox { Height = 92, Margin = new Thickness(4, 0, 0, 8), DisplayMemberPath = nameof(Notizi.Models.PairedClient.Name) };
         root.Children.Add(_pairedList);
-        var pairRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(4, 0, 0, 6) };
+        var pairRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 0, 0, 6) };
         var copyToken = new Button { Content = "Token kopieren", MinWidth = 150, Padding = new Thickness(12, 5, 12, 5), ToolTip = "Notausgang, falls die Kopplung im Browser verlorenging" };
         copyToken.Click += (_, _) => CopyToken();
         pairRow.Children.Add(copyToken);
@@ -214,10 +212,10 @@ public sealed class SettingsWindow : Window
         root.Children.Add(Indent(_hotkeysEnabled));
 
         _hotkeyNew  = new TextBox { Text = AppSettings.Current.HotkeyNewNote };
-        _hotkeyList = new TextBox { Text = AppSettings.Current.HotkeyOverview };
+        _hotkeyOverview = new TextBox { Text = AppSettings.Current.HotkeyOverview };
         _hotkeyShot = new TextBox { Text = AppSettings.Current.HotkeyScreenshot };
         root.Children.Add(Row("Neue Notiz", _hotkeyNew));
-        root.Children.Add(Row("Alle Notizen", _hotkeyList));
+        root.Children.Add(Row("Alle Notizen", _hotkeyOverview));
         root.Children.Add(Row("Screenshot", _hotkeyShot));
         _hotkeyHint = new TextBlock
         {
@@ -254,16 +252,16 @@ public sealed class SettingsWindow : Window
 
         var buttons = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
         };
-        var dbs = new Button { Content = "Datenbanken…", MinWidth = 120, Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 8, 0),
-                               HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-        dbs.Click += (_, _) => new DatabasesWindow { Owner = this }.ShowDialog();
+        var databases = new Button { Content = "Datenbanken…", MinWidth = 120, Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 8, 0),
+                               HorizontalAlignment = HorizontalAlignment.Left };
+        databases.Click += (_, _) => new DatabasesWindow { Owner = this }.ShowDialog();
         var ok = new Button { Content = "Speichern", MinWidth = 110, Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
         ok.Click += (_, _) => Apply();
         var cancel = new Button { Content = "Abbrechen", MinWidth = 100, Padding = new Thickness(12, 5, 12, 5), IsCancel = true };
-        buttons.Children.Add(dbs);
+        buttons.Children.Add(databases);
         buttons.Children.Add(ok);
         buttons.Children.Add(cancel);
         bar.Children.Add(buttons);
@@ -274,7 +272,7 @@ public sealed class SettingsWindow : Window
         // Nach dem Schließen prüfen, ob das Programm sich beenden soll –
         // es soll nicht nur deshalb weiterlaufen, weil dieses Fenster
         // offen war.
-        Closed += static (_, _) => Notizi.Services.NoteWindowManager.CheckAutoExit();
+        Closed += static (_, _) => NoteWindowManager.CheckAutoExit();
     }
 
     private void ApplyApiSettings()
@@ -289,12 +287,12 @@ public sealed class SettingsWindow : Window
 
     private void RefreshApiState()
     {
-        var on = AppSettings.Current.LocalApiEnabled;
-        _apiPort.IsEnabled = on;
-        _pairButton.IsEnabled = on;
-        _pairedList.IsEnabled = on;
+        var enabled = AppSettings.Current.LocalApiEnabled;
+        _apiPort.IsEnabled = enabled;
+        _pairButton.IsEnabled = enabled;
+        _pairedList.IsEnabled = enabled;
 
-        if (!on)
+        if (!enabled)
         {
             _apiStatus.Text = "Abgeschaltet.";
             _apiStatus.Foreground = new SolidColorBrush(Color.FromRgb(0x88, 0x88, 0x88));
@@ -385,8 +383,7 @@ public sealed class SettingsWindow : Window
 
     private void RemovePairing()
     {
-        var item = _pairedList.SelectedItem;
-        if (item is not Notizi.Models.PairedClient c) return;
+        if (_pairedList.SelectedItem is not Notizi.Models.PairedClient c) return;
         if (MessageBox.Show(this, $"Kopplung mit „{c.Name}“ aufheben?\n\nDie Erweiterung kann danach keine Notizen mehr anlegen.",
                 "Kopplung aufheben", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
@@ -399,11 +396,11 @@ public sealed class SettingsWindow : Window
     {
         var s = AppSettings.Current;
         s.Theme = (ThemeMode)Math.Max(0, _theme.SelectedIndex);
-        var ff = _fontFamily.Text.Trim();
-        if (ff.Length > 0) s.EditorFontFamily = ff;
+        var fontFamily = _fontFamily.Text.Trim();
+        if (fontFamily.Length > 0) s.EditorFontFamily = fontFamily;
         if (double.TryParse(_fontSize.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any,
-            System.Globalization.CultureInfo.InvariantCulture, out var fs))
-            s.EditorFontSize = Math.Clamp(fs, 8, 40);
+            System.Globalization.CultureInfo.InvariantCulture, out var fontSize))
+            s.EditorFontSize = Math.Clamp(fontSize, 8, 40);
         s.RestoreNotesOnStart  = _restoreNotes.IsChecked == true;
         s.ExitWithLastNote     = _lastNote.SelectedIndex == 1;
         s.ScreenshotIncludeCursor = _shotCursor.IsChecked == true;
@@ -418,12 +415,12 @@ public sealed class SettingsWindow : Window
         s.TrackPasteSources      = _trackSources.IsChecked == true;
         s.ConfirmBeforeDelete    = _confirmDelete.IsChecked == true;
         s.ConfirmBeforeArchive   = _confirmArchive.IsChecked == true;
-        if (int.TryParse(_attachmentWarn.Text, out var aw)) s.AttachmentWarnMegabytes = Math.Clamp(aw, 1, 2000);
+        if (int.TryParse(_attachmentWarn.Text, out var warnMegabytes)) s.AttachmentWarnMegabytes = Math.Clamp(warnMegabytes, 1, 2000);
         s.AutoPurgeTrash         = _autoPurge.IsChecked == true;
-        if (int.TryParse(_retentionDays.Text, out var rd)) s.TrashRetentionDays = Math.Clamp(rd, 1, 3650);
+        if (int.TryParse(_retentionDays.Text, out var retentionDays)) s.TrashRetentionDays = Math.Clamp(retentionDays, 1, 3650);
         s.HotkeysEnabled         = _hotkeysEnabled.IsChecked == true;
         s.HotkeyNewNote          = _hotkeyNew.Text.Trim();
-        s.HotkeyOverview         = _hotkeyList.Text.Trim();
+        s.HotkeyOverview         = _hotkeyOverview.Text.Trim();
         s.HotkeyScreenshot       = _hotkeyShot.Text.Trim();
         s.LocalApiEnabled        = _apiEnabled.IsChecked == true;
         if (int.TryParse(_apiPort.Text, out var port) && port is > 1024 and < 65536)
@@ -459,18 +456,18 @@ public sealed class SettingsWindow : Window
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var l = new TextBlock { Text = label, VerticalAlignment = System.Windows.VerticalAlignment.Center,
+        var l = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center,
             Foreground = new SolidColorBrush(Color.FromRgb(0x55, 0x55, 0x55)) };
         Grid.SetColumn(l, 0); g.Children.Add(l);
         // Einheitliche Höhe und mittige Schrift für alle Felder.
         control.Height = 26;
-        control.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-        if (control is TextBox tb) tb.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
-        if (control is ComboBox cb) cb.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
+        control.VerticalAlignment = VerticalAlignment.Center;
+        if (control is TextBox tb) tb.VerticalContentAlignment = VerticalAlignment.Center;
+        if (control is ComboBox cb) cb.VerticalContentAlignment = VerticalAlignment.Center;
         Grid.SetColumn(control, 1); g.Children.Add(control);
         if (unit is not null)
         {
-            var u = new TextBlock { Text = unit, VerticalAlignment = System.Windows.VerticalAlignment.Center,
+            var u = new TextBlock { Text = unit, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(8, 0, 0, 0), Foreground = new SolidColorBrush(Color.FromRgb(0x88, 0x88, 0x88)) };
             Grid.SetColumn(u, 2); g.Children.Add(u);
         }

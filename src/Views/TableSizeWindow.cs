@@ -7,8 +7,8 @@ using Notizi.Services;
 namespace Notizi.Views;
 
 /// <summary>
-/// Modaler Groessen-Picker fuer "Tabelle einfuegen": 8x10 Raster, das waehrend
-/// der Maus darueber faehrt bis zur angezeigten Groesse markiert.
+/// Modaler Größen-Picker für "Tabelle einfügen": ein 8×10-Raster, das beim
+/// Darüberfahren mit der Maus bis zur angezeigten Größe markiert.
 /// </summary>
 public sealed class TableSizeWindow : Window
 {
