@@ -64,8 +64,7 @@ public sealed class DocxConverter : IDisposable
         try
         {
             using var converter = new DocxConverter(path);
-            var blocks = converter.BodyBlocks().ToList();
-            var count = blocks.Count(b => b.Name == W + "p" && converter.IsHeading(b));
+            var count = converter.BodyBlocks().Count(b => b.Name == W + "p" && converter.IsHeading(b));
             return Math.Max(1, count);
         }
         catch { return 1; }
@@ -136,9 +135,9 @@ public sealed class DocxConverter : IDisposable
     private bool IsHeading(XElement paragraph)
     {
         var style = paragraph.Element(W + "pPr")?.Element(W + "pStyle")?.Attribute(W + "val")?.Value;
-        if (style is not null && (style.StartsWith("Heading", System.StringComparison.OrdinalIgnoreCase)
-            || style.StartsWith("berschrift", System.StringComparison.OrdinalIgnoreCase)
-            || style.StartsWith("Überschrift", System.StringComparison.OrdinalIgnoreCase)))
+        if (style is not null && (style.StartsWith("Heading", StringComparison.OrdinalIgnoreCase)
+            || style.StartsWith("berschrift", StringComparison.OrdinalIgnoreCase)
+            || style.StartsWith("Überschrift", StringComparison.OrdinalIgnoreCase)))
             return true;
         if (paragraph.Element(W + "pPr")?.Element(W + "outlineLvl") is not null) return true;
 
@@ -197,13 +196,13 @@ public sealed class DocxConverter : IDisposable
             var numId = NumberingId(block);
             if (numId is not null)
             {
-                var run = new List<XElement>();
+                var listParagraphs = new List<XElement>();
                 while (index < blocks.Count && blocks[index].Name == W + "p" && NumberingId(blocks[index]) == numId)
                 {
-                    run.Add(blocks[index]);
+                    listParagraphs.Add(blocks[index]);
                     index++;
                 }
-                document.Blocks.Add(BuildList(run, numId));
+                document.Blocks.Add(BuildList(listParagraphs, numId));
             }
             else
             {
@@ -226,7 +225,7 @@ public sealed class DocxConverter : IDisposable
     private static int IndentLevel(XElement paragraph)
     {
         var ilvl = paragraph.Element(W + "pPr")?.Element(W + "numPr")?.Element(W + "ilvl")?.Attribute(W + "val")?.Value;
-        return int.TryParse(ilvl, out var value) ? System.Math.Min(value, 4) : 0;
+        return int.TryParse(ilvl, out var value) ? Math.Min(value, 4) : 0;
     }
 
     private List? BuildList(List<XElement> paragraphs, string numId)
@@ -267,7 +266,7 @@ public sealed class DocxConverter : IDisposable
             var abstractNum = _numbering.Root.Elements(W + "abstractNum").FirstOrDefault(a => a.Attribute(W + "abstractNumId")?.Value == abstractId);
             var format = abstractNum?.Elements(W + "lvl").FirstOrDefault(l => l.Attribute(W + "ilvl")?.Value == "0")
                 ?.Element(W + "numFmt")?.Attribute(W + "val")?.Value;
-            return format is not null && !format.Equals("bullet", System.StringComparison.OrdinalIgnoreCase);
+            return format is not null && !format.Equals("bullet", StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
@@ -288,7 +287,7 @@ public sealed class DocxConverter : IDisposable
         if (!insideList && IsHeading(paragraph))
         {
             target.FontWeight = FontWeights.Bold;
-            target.FontSize = System.Math.Max(AppSettings.Current.EditorFontSize, ParagraphFontSize(paragraph) * 1.15);
+            target.FontSize = Math.Max(AppSettings.Current.EditorFontSize, ParagraphFontSize(paragraph) * 1.15);
             target.Margin = new Thickness(0, 10, 0, 4);
         }
 
@@ -312,7 +311,7 @@ public sealed class DocxConverter : IDisposable
                 var span = new Span();
                 foreach (var run in child.Elements(W + "r")) AppendRun(span.Inlines, run, inherited: null);
                 if (span.Inlines.Count == 0) continue;
-                if (uri is not null && System.Uri.TryCreate(uri, System.UriKind.Absolute, out var link))
+                if (uri is not null && Uri.TryCreate(uri, UriKind.Absolute, out var link))
                 {
                     target.Add(new Hyperlink(span) { NavigateUri = link, ToolTip = uri, Foreground = new SolidColorBrush(Color.FromRgb(45, 156, 219)) });
                 }
@@ -329,7 +328,7 @@ public sealed class DocxConverter : IDisposable
         }
     }
 
-    private void AppendRun(InlineCollection target, XElement run, System.Windows.Media.Brush? inherited)
+    private void AppendRun(InlineCollection target, XElement run, Brush? inherited)
     {
         var properties = run.Element(W + "rPr");
         foreach (var child in run.Elements())
@@ -359,7 +358,7 @@ public sealed class DocxConverter : IDisposable
         }
     }
 
-    private Run StyleRun(Run run, XElement? properties, System.Windows.Media.Brush? inherited)
+    private Run StyleRun(Run run, XElement? properties, Brush? inherited)
     {
         if (inherited is not null) run.Foreground = inherited;
         if (properties is null) return run;
@@ -375,12 +374,12 @@ public sealed class DocxConverter : IDisposable
         if (decorations.Count > 0) run.TextDecorations = decorations;
 
         var color = properties.Element(W + "color")?.Attribute(W + "val")?.Value;
-        if (color is not null && !color.Equals("auto", System.StringComparison.OrdinalIgnoreCase))
+        if (color is not null && !color.Equals("auto", StringComparison.OrdinalIgnoreCase))
         {
             try { run.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#" + color.TrimStart('#'))); } catch { }
         }
         var highlight = properties.Element(W + "highlight")?.Attribute(W + "val")?.Value;
-        if (highlight is not null && !highlight.Equals("none", System.StringComparison.OrdinalIgnoreCase))
+        if (highlight is not null && !highlight.Equals("none", StringComparison.OrdinalIgnoreCase))
         {
             try { run.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(highlight)); } catch { }
         }
@@ -388,8 +387,8 @@ public sealed class DocxConverter : IDisposable
         if (size is not null && double.TryParse(size, NumberStyles.Any, CultureInfo.InvariantCulture, out var points))
         {
             var pt = points / 2.0;
-            if (System.Math.Abs(pt - _bodyFontSize) > 0.6)
-                run.FontSize = System.Math.Max(8, pt * (AppSettings.Current.EditorFontSize / _bodyFontSize));
+            if (Math.Abs(pt - _bodyFontSize) > 0.6)
+                run.FontSize = Math.Max(8, pt * (AppSettings.Current.EditorFontSize / _bodyFontSize));
         }
         return run;
     }
@@ -404,10 +403,10 @@ public sealed class DocxConverter : IDisposable
     {
         try
         {
-            var blip = drawing.Descendants(A + "blip").Select(b => b.Attribute(R + "embed")?.Value).FirstOrDefault(v => v is not null)
+            var relationshipId = drawing.Descendants(A + "blip").Select(b => b.Attribute(R + "embed")?.Value).FirstOrDefault(v => v is not null)
                 ?? drawing.Descendants().Attributes(R + "id").Select(a => a.Value).FirstOrDefault();
-            if (blip is null || !_relationships.TryGetValue(blip, out var target_)) return;
-            var path = "word/" + target_.TrimStart('/').Replace("../", "");
+            if (relationshipId is null || !_relationships.TryGetValue(relationshipId, out var imageTarget)) return;
+            var path = "word/" + imageTarget.TrimStart('/').Replace("../", "");
             var entry = _zip.GetEntry(path);
             if (entry is null) return;
             using var stream = entry.Open();
@@ -420,27 +419,27 @@ public sealed class DocxConverter : IDisposable
             image.StreamSource = memory;
             image.EndInit();
             image.Freeze();
-            double width = System.Math.Min(image.PixelWidth, 460);
+            double width = Math.Min(image.PixelWidth, 460);
             var picture = new System.Windows.Controls.Image
             {
                 Source = image,
                 Width = width,
-                Height = width * image.PixelHeight / System.Math.Max(1, image.PixelWidth),
-                Stretch = System.Windows.Media.Stretch.Uniform
+                Height = width * image.PixelHeight / Math.Max(1, image.PixelWidth),
+                Stretch = Stretch.Uniform
             };
             target.Add(new InlineUIContainer(picture));
         }
         catch
         {
-            target.Add(new Run("[Bild]") { Foreground = System.Windows.Media.Brushes.Gray });
+            target.Add(new Run("[Bild]") { Foreground = Brushes.Gray });
         }
     }
 
     private Table? BuildTable(XElement tbl)
     {
-        var rowsElements = tbl.Elements(W + "tr").ToList();
-        if (rowsElements.Count == 0) return null;
-        var columnCount = rowsElements.Max(r => r.Elements(W + "tc").Count());
+        var rowElements = tbl.Elements(W + "tr").ToList();
+        if (rowElements.Count == 0) return null;
+        var columnCount = rowElements.Max(r => r.Elements(W + "tc").Count());
         if (columnCount == 0) return null;
 
         var table = new Table { CellSpacing = 0, Margin = new Thickness(0, 4, 0, 10) };
@@ -459,7 +458,7 @@ public sealed class DocxConverter : IDisposable
 
         var border = new SolidColorBrush(Color.FromArgb(85, 128, 128, 128));
         var group = new TableRowGroup();
-        foreach (var rowElement in rowsElements)
+        foreach (var rowElement in rowElements)
         {
             var row = new TableRow();
             var isHeader = rowElement.Element(W + "trPr")?.Element(W + "tblHeader") is not null;

@@ -40,7 +40,7 @@ public sealed class NoteTask
     /// <summary>
     /// Relative hint to the due date of an open entry; empty when done, without date or more than a week ahead.
     /// </summary>
-    public string ModifiedHint
+    public string DueHint
     {
         get
         {

@@ -11,7 +11,7 @@ namespace Notizi.Services;
 
 /// <summary>
 /// Woher das Eingefügte kommt. Browser legen die Seite im Zwischenablage-Format
-/// "HTML Format" als "SourceURL:"-Zeile mit, und das Programm gehört dem Eigentümer der Zwischenablage.
+/// "HTML Format" als "SourceURL:"-Zeile mit, und das Programm ist der Eigentümer der Zwischenablage.
 /// </summary>
 public sealed class PasteSource
 {

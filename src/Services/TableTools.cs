@@ -37,12 +37,12 @@ public static class TableTools
         if (pointer is null) return null;
 
         DependencyObject current = pointer.Parent;
-        TableCell derivedCell = null;
+        TableCell enclosingCell = null;
         while (current is not null)
         {
             if (current is TableCell cell)
             {
-                derivedCell = cell;
+                enclosingCell = cell;
                 break;
             }
             current = current is FrameworkContentElement framework
@@ -50,7 +50,7 @@ public static class TableTools
                 : null;
         }
 
-        var row = derivedCell?.Parent as TableRow;
+        var row = enclosingCell?.Parent as TableRow;
         if (row is null) return null;
 
         var group = row.Parent as TableRowGroup;
@@ -59,8 +59,8 @@ public static class TableTools
         var table = group.Parent as Table;
         if (table is null) return null;
 
-        return new Position(table, group, row, derivedCell,
-            group.Rows.IndexOf(row), row.Cells.IndexOf(derivedCell));
+        return new Position(table, group, row, enclosingCell,
+            group.Rows.IndexOf(row), row.Cells.IndexOf(enclosingCell));
     }
 
     /// <summary>Erzeugt eine sichtbare, vollständig ausgefüllte Tabelle.</summary>
@@ -139,12 +139,12 @@ public static class TableTools
     {
         if (at.Row.Cells.Count <= 1) { DeleteTable(at); return; }
 
-        int x = at.CellIndex;
+        int column = at.CellIndex;
         foreach (var group in at.Table.RowGroups)
             foreach (var row in group.Rows)
-                if (x < row.Cells.Count) row.Cells.RemoveAt(x);
+                if (column < row.Cells.Count) row.Cells.RemoveAt(column);
 
-        if (x < at.Table.Columns.Count) at.Table.Columns.RemoveAt(x);
+        if (column < at.Table.Columns.Count) at.Table.Columns.RemoveAt(column);
     }
 
     /// <summary>Entfernt die gesamte Tabelle aus dem Dokument – nicht nur einzelne Zeile/Spalte.</summary>
@@ -180,11 +180,11 @@ public static class TableTools
         {
             if (!table.Columns[i].Width.IsAbsolute && i < measured.Count)
                 table.Columns[i].Width = new GridLength(
-                    System.Math.Max(24, measured[i]));
+                    Math.Max(24, measured[i]));
         }
 
         if (index >= 0 && index < table.Columns.Count)
-            table.Columns[index].Width = new GridLength(System.Math.Max(24, width));
+            table.Columns[index].Width = new GridLength(Math.Max(24, width));
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ public sealed class Theme
     public Brush Subtle { get; init; } = Brushes.Gray;
     public Brush Divider { get; init; } = Brushes.LightGray;
 
-    static SolidColorBrush New(byte r, byte g, byte b)
+    static SolidColorBrush Frozen(byte r, byte g, byte b)
     {
         var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
         brush.Freeze();
@@ -26,19 +26,19 @@ public sealed class Theme
 
     static readonly Theme LightTheme = new()
     {
-        Body = New(0xff, 0xff, 0xff),
-        Text = New(0x1a, 0x1a, 0x1a),
-        Subtle = New(0x6b, 0x6b, 0x6b),
-        Divider = New(0xe0, 0xe0, 0xe0),
+        Body = Frozen(0xff, 0xff, 0xff),
+        Text = Frozen(0x1a, 0x1a, 0x1a),
+        Subtle = Frozen(0x6b, 0x6b, 0x6b),
+        Divider = Frozen(0xe0, 0xe0, 0xe0),
         IsDark = false,
     };
 
     static readonly Theme DarkTheme = new()
     {
-        Body = New(0x2b, 0x2b, 0x2b),
-        Text = New(0xea, 0xea, 0xea),
-        Subtle = New(0x9e, 0x9e, 0x9e),
-        Divider = New(0x44, 0x44, 0x44),
+        Body = Frozen(0x2b, 0x2b, 0x2b),
+        Text = Frozen(0xea, 0xea, 0xea),
+        Subtle = Frozen(0x9e, 0x9e, 0x9e),
+        Divider = Frozen(0x44, 0x44, 0x44),
         IsDark = true,
     };
 
