@@ -874,24 +874,24 @@ public partial class NoteWindow
 
     private void ApplyAppearance()
     {
-        var t = Theme.Current;
-        Root.Background = t.Body;
-        Background = t.Body;
-        Editor.Foreground = t.Text;
-        Editor.CaretBrush = t.Text;
-        Editor.SelectionBrush = t.IsDark
+        var theme = Theme.Current;
+        Root.Background = theme.Body;
+        Background = theme.Body;
+        Editor.Foreground = theme.Text;
+        Editor.CaretBrush = theme.Text;
+        Editor.SelectionBrush = theme.IsDark
             ? new SolidColorBrush(Color.FromRgb(77, 163, 255))
             : new SolidColorBrush(Color.FromRgb(45, 125, 210));
-        Editor.SelectionOpacity = t.IsDark ? 0.45 : 0.35;
-        Placeholder.Foreground = t.Subtle;
-        ToolBarPanel.BorderBrush = t.Divider;
-        AttachmentBar.BorderBrush = t.Divider;
+        Editor.SelectionOpacity = theme.IsDark ? 0.45 : 0.35;
+        Placeholder.Foreground = theme.Subtle;
+        ToolBarPanel.BorderBrush = theme.Divider;
+        AttachmentBar.BorderBrush = theme.Divider;
 
         foreach (var button in FindVisualChildren<Button>(ToolBarPanel))
-            button.Foreground = t.Text;
+            button.Foreground = theme.Text;
 
         // Chip labels in the attachment bar follow the theme's text color.
-        TextElement.SetForeground(AttachmentBar, t.Text);
+        TextElement.SetForeground(AttachmentBar, theme.Text);
 
         Color headerColor;
         try
@@ -915,10 +915,10 @@ public partial class NoteWindow
     private static IEnumerable<T> FindVisualChildren<T>(DependencyObject parent)
         where T : DependencyObject
     {
-        int count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent);
+        int count = VisualTreeHelper.GetChildrenCount(parent);
         for (int i = 0; i < count; i++)
         {
-            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            var child = VisualTreeHelper.GetChild(parent, i);
             if (child is T match) yield return match;
 
             foreach (var found in FindVisualChildren<T>(child))
@@ -1245,7 +1245,7 @@ public partial class NoteWindow
             return;
         }
 
-        // Only this column becomes fixed — the others keep their natural width.
+        // This column gets the new width — the others keep their measured width.
         TableTools.SetColumnWidth(at.Table, at.CellIndex, pixels,
             current.Select(m => m.Width).ToList());
     }
@@ -1255,9 +1255,9 @@ public partial class NoteWindow
     /// <summary>Image container under the mouse position, if any.</summary>
     private Image? ImageAt(Point position)
     {
-        var hit = System.Windows.Media.VisualTreeHelper.HitTest(Editor, position)?.VisualHit;
+        var hit = VisualTreeHelper.HitTest(Editor, position)?.VisualHit;
         while (hit is not null and not Image)
-            hit = System.Windows.Media.VisualTreeHelper.GetParent(hit);
+            hit = VisualTreeHelper.GetParent(hit);
         return hit as Image;
     }
 
@@ -1608,7 +1608,7 @@ public partial class NoteWindow
         // when the calendar was focused later through a key.
         var hit = e.OriginalSource as DependencyObject;
         while (hit is not null and not CalendarDayButton)
-            hit = System.Windows.Media.VisualTreeHelper.GetParent(hit);
+            hit = VisualTreeHelper.GetParent(hit);
 
         if (hit is not CalendarDayButton { DataContext: DateTime date }) return;
         e.Handled = true;
