@@ -46,14 +46,14 @@ public static class CabinetReader
         {
             var size = BitConverter.ToUInt32(data, pos);
             var offset = BitConverter.ToUInt32(data, pos + 4);
-            var index = BitConverter.ToUInt16(data, pos + 8);
+            var folderIndex = BitConverter.ToUInt16(data, pos + 8);
             pos += 16;
 
-            var done = pos;
+            var nameStart = pos;
             while (pos < data.Length && data[pos] != 0) pos++;
-            var name = Encoding.ASCII.GetString(data, done, pos - done);
+            var name = Encoding.ASCII.GetString(data, nameStart, pos - nameStart);
             pos++;
-            files.Add((name, size, offset, index));
+            files.Add((name, size, offset, folderIndex));
         }
 
         // ─── CFDATA entpacken ─────────────────────────────────────────────────

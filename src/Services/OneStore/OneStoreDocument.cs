@@ -42,10 +42,10 @@ public sealed class OneStoreDocument
     // Eigenschaften, die Kindverweise enthalten
     private static readonly int[] ChildProperties =
     {
-        7199,
-        7200,
-        7519,
-        7206,
+        Prid.ContentChildNodes,
+        Prid.ElementChildNodes,
+        Prid.StructureElementChildNodes,
+        Prid.ListNodes,
     };
 
     private readonly OneStoreFile _file;
@@ -114,7 +114,7 @@ public sealed class OneStoreDocument
         // Haupt-Wurzel: Rolle 1, Objektart 0x60037
         var root = roots
             .Where(r => r.Role == 1 && objects.TryGetValue(r.Id, out var o)
-                        && o.Jcid == 0x60037u)
+                        && o.Jcid == Jcid.PageManifest)
             .Select(r => (ObjectId?)r.Id)
             .LastOrDefault();
 
@@ -135,7 +135,7 @@ public sealed class OneStoreDocument
             else if (Array.IndexOf(Declarations, node.Id) >= 0 && node.BaseType == 1)
             {
                 var compact = _file.U32(node.PayloadOffset);
-                var type = _file.U32(node.PayloadOffset + 4);
+                var jcid = _file.U32(node.PayloadOffset + 4);
                 var id = Resolve(compact, idTable);
                 if (id == null) continue;
 
@@ -143,7 +143,7 @@ public sealed class OneStoreDocument
                 {
                     objects[id.Value] = new StoreObject
                     {
-                        Jcid = type,
+                        Jcid = jcid,
                         Properties = PropertySet.Read(_file, (long)node.Reference.Offset),
                         IdTable = new Dictionary<uint, Guid>(idTable),
                     };
@@ -160,9 +160,9 @@ public sealed class OneStoreDocument
     public static ObjectId? Resolve(uint compact, IReadOnlyDictionary<uint, Guid> table)
     {
         var index = compact >> 8;
-        var reference = compact & 0xFF;
+        var number = compact & 0xFF;
         if (!table.TryGetValue(index, out var guid)) return null;
-        return new ObjectId(guid, reference);
+        return new ObjectId(guid, number);
     }
 
     /// <summary>Titel: der erste nichtleere Text der Eigenschaft 0x1CF3, sonst der erste Text unter einem Objekt der Art 0x6002C.</summary>
@@ -170,7 +170,7 @@ public sealed class OneStoreDocument
     {
         foreach (var (_, value) in page.Objects)
         {
-            var bytes = value.Properties.Blob(0x1CF3);
+            var bytes = value.Properties.Blob(Prid.CachedTitleString);
             if (bytes == null || bytes.Length < 2) continue;
             var text = Encoding.Unicode.GetString(bytes).TrimEnd('\0').Trim();
             if (text.Length > 0) return text;
@@ -179,7 +179,7 @@ public sealed class OneStoreDocument
         // Sonst: der erste Text unter einem Objekt der Art 0x6002C
         foreach (var (_, value) in page.Objects)
         {
-            if (value.Jcid != 0x6002Cu) continue;
+            if (value.Jcid != Jcid.Title) continue;
             foreach (var child in Children(page, value))
                 if (!string.IsNullOrWhiteSpace(child.Properties.Text))
                     return child.Properties.Text!.Trim();

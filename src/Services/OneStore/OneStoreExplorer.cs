@@ -17,7 +17,7 @@ public sealed class OneStoreExplorer
     public Dictionary<int, int> NodeCounts { get; } = new();
     public List<Guid> ObjectSpaces { get; } = new();
     public List<string> Warnings { get; } = new();
-    public int Fragments { get; private set; }
+    public int ListCount { get; private set; }
 
     public OneStoreExplorer(OneStoreFile file) { _file = file; }
 
@@ -38,7 +38,7 @@ public sealed class OneStoreExplorer
             return;
         }
 
-        Fragments++;
+        ListCount++;
 
         var embedded = new List<ChunkRef>();
         foreach (var node in nodes)
@@ -67,7 +67,7 @@ public sealed class OneStoreExplorer
         builder.AppendLine($"Datei-Kennung:  {_file.FileId}");
         builder.AppendLine($"Stand:          {_file.FileVersion}");
         builder.AppendLine();
-        builder.AppendLine($"Fragmente:      {Fragments}");
+        builder.AppendLine($"Fragmente:      {ListCount}");
         builder.AppendLine($"FileNodes:      {NodeCounts.Values.Sum()}");
         builder.AppendLine($"Objektbereiche: {ObjectSpaces.Count}");
         builder.AppendLine();

@@ -79,8 +79,8 @@ public sealed class OneStoreFile
     public static readonly Guid TocFileType     = new("43FF2FA1-EFD9-4C76-9EE2-10EA5722765F");
     public static readonly Guid FileFormat      = new("109ADD3F-911B-49F5-A5D0-1791EDC8AED8");
 
-    private const ulong FragmentMagic  = 11841787174971765956UL;
-    private const ulong FragmentFooter = 10070635646201084491UL;
+    private const ulong FragmentMagic  = 0xA4567AB1F5F7F4C4UL;
+    private const ulong FragmentFooter = 0x8BC215C38233BA4BUL;
 
     private readonly byte[] _data;
 
@@ -153,11 +153,11 @@ public sealed class OneStoreFile
 
             while (position + 8 <= boundary)
             {
-                var nodeId = U32(position);
+                var listId = U32(position);
                 var count = U32(position + 4);
                 position += 8;
-                if (nodeId == 1) continue;
-                counts[nodeId] = count;
+                if (listId == 1) continue;
+                counts[listId] = count;
             }
 
             chunk = Ref64x32(boundary);
@@ -177,7 +177,7 @@ public sealed class OneStoreFile
         var result = new List<FileNode>();
         var chunk = start;
         var seen = new HashSet<ulong>();
-        var validCount = (uint)0;
+        uint validCount = 0;
         uint? expected = null;
 
         while (!chunk.IsNil && seen.Add(chunk.Offset))
@@ -186,18 +186,18 @@ public sealed class OneStoreFile
             if (U64(position) != FragmentMagic)
                 throw new InvalidDataException($"Kein FileNodeList-Fragment bei 0x{position:X}.");
 
-            var nodeId = U32(position + 8);
-            if (expected == null && ValidNodeCounts.TryGetValue(nodeId, out var fromTable))
+            var listId = U32(position + 8);
+            if (expected == null && ValidNodeCounts.TryGetValue(listId, out var fromTable))
                 expected = fromTable;
 
-            var dataStart = position + 16;
+            var nodeStart = position + 16;
             var boundary = position + chunk.Length - 20;
 
-            while (dataStart < boundary)
+            while (nodeStart < boundary)
             {
                 if (expected.HasValue && validCount >= expected.Value) break;
 
-                var header = U32(dataStart);
+                var header = U32(nodeStart);
                 var id = (int)(header & 0x3FF);
                 var size = (int)((header >> 10) & 0x1FFF);
                 var baseType = (int)((header >> 27) & 0xF);
@@ -205,9 +205,9 @@ public sealed class OneStoreFile
                 if (id is 0 or 0xFF) break;          // Endmarke
                 if (size < 4) break;
                 if (baseType > 2) break;
-                if (dataStart + size > boundary) break;
+                if (nodeStart + size > boundary) break;
 
-                var payload = dataStart + 4;
+                var payload = nodeStart + 4;
                 var reference = default(ChunkRef);
                 if (baseType is 1 or 2)
                     reference = ReadReference(header, ref payload);
@@ -216,14 +216,14 @@ public sealed class OneStoreFile
                 {
                     Id = id,
                     BaseType = baseType,
-                    DataOffset = dataStart + 4,
+                    DataOffset = nodeStart + 4,
                     DataLength = size - 4,
                     Reference = reference,
                     PayloadOffset = payload,
                 });
 
                 validCount++;
-                dataStart += size;
+                nodeStart += size;
             }
 
             // Fußzeile
@@ -239,20 +239,20 @@ public sealed class OneStoreFile
 
     private ChunkRef ReadReference(uint header, ref long position)
     {
-        var variant = (int)((header >> 23) & 3);
-        var presence = (int)((header >> 25) & 3);
+        var stpFormat = (int)((header >> 23) & 3);
+        var cbFormat = (int)((header >> 25) & 3);
 
         ulong offset;
-        switch (variant)
+        switch (stpFormat)
         {
             case 0: offset = U64(position); position += 8; break;
             case 1: offset = U32(position); position += 4; break;
-            case 2: offset = (ulong)U16(position) * 8ul; position += 2; break;
-            default: offset = (ulong)U32(position) * 8ul; position += 4; break;
+            case 2: offset = U16(position) * 8ul; position += 2; break;
+            default: offset = U32(position) * 8ul; position += 4; break;
         }
 
         uint length;
-        switch (presence)
+        switch (cbFormat)
         {
             case 0: length = U32(position); position += 4; break;
             case 1: length = (uint)U64(position); position += 8; break;

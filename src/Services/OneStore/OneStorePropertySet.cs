@@ -47,16 +47,16 @@ public sealed class PropertySet
     {
         var count = file.U32(offset);
         var referenceCount = count & 0xFFFFFF;
-        var atomic = (count >> 31 & 1) != 0;
+        var osidStreamNotPresent = (count >> 31 & 1) != 0;
         var oids = new List<uint>();
         for (var i = 0; i < referenceCount; i++) oids.Add(file.U32(offset + 4 + i * 4));
         var position = offset + 4 + (long)referenceCount * 4;
-        if (!atomic)
+        if (!osidStreamNotPresent)
         {
             // Object space ids and (rarely) context ids – both are skipped.
-            var space = file.U32(position);
-            position += 4 + (space & 0xFFFFFF) * 4;
-            if ((space >> 30 & 1) != 0) position += 4 + (int)(file.U32(position) & 0xFFFFFF) * 4;
+            var osidHeader = file.U32(position);
+            position += 4 + (osidHeader & 0xFFFFFF) * 4;
+            if ((osidHeader >> 30 & 1) != 0) position += 4 + (int)(file.U32(position) & 0xFFFFFF) * 4;
         }
         var set = new PropertySet();
         var cursor = 0;
@@ -71,14 +71,14 @@ public sealed class PropertySet
     {
         if (_nesting > MaxNesting)
             throw new InvalidDataException("Property sets are nested too deeply.");
-        var sizeType = file.U16(position);
+        var propertyCount = file.U16(position);
         position += 2;
-        var infos = new (int prid, int type, bool booleanValue)[sizeType];
-        for (var i = 0; i < sizeType; i++)
+        var infos = new (int prid, int type, bool booleanValue)[propertyCount];
+        for (var i = 0; i < propertyCount; i++)
         {
-            var data = file.U32(position);
+            var propertyId = file.U32(position);
             position += 4;
-            infos[i] = ((int)data & 0x3FFFFFF, (int)(data >> 26) & 0x1F, (data >> 31) != 0);
+            infos[i] = ((int)propertyId & 0x3FFFFFF, (int)(propertyId >> 26) & 0x1F, (propertyId >> 31) != 0);
         }
         foreach (var (prid, type, booleanValue) in infos)
         {

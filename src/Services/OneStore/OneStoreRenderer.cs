@@ -11,7 +11,7 @@ public static class OneStoreRenderer
     {
         var document = new FlowDocument
         {
-            FontFamily = new System.Windows.Media.FontFamily(AppSettings.Current.EditorFontFamily),
+            FontFamily = new FontFamily(AppSettings.Current.EditorFontFamily),
             FontSize = AppSettings.Current.EditorFontSize,
             PagePadding = new Thickness(0)
         };
@@ -38,7 +38,7 @@ public static class OneStoreRenderer
             {
                 var text = node.Properties.Text;
                 if (!string.IsNullOrWhiteSpace(text))
-                    target.Add(Paragraph(node, text, depth));
+                    target.Add(BuildParagraph(node, text, depth));
                 break;
             }
             case Jcid.Table:
@@ -56,17 +56,17 @@ public static class OneStoreRenderer
     static int NextDepth(StoreObject node, int depth) =>
         node.Jcid == Jcid.OutlineElement ? depth + 1 : depth;
 
-    static Paragraph Paragraph(StoreObject node, string text, int depth)
+    static Paragraph BuildParagraph(StoreObject node, string text, int depth)
     {
         var paragraph = new Paragraph { Margin = new Thickness(Math.Min(depth, 8) * 14, 0, 0, 4) };
         var properties = node.Properties;
-        if (properties.Flag(Prid.Bold)) paragraph.FontWeight = System.Windows.FontWeights.Bold;
-        if (properties.Flag(Prid.Italic)) paragraph.FontStyle = System.Windows.FontStyles.Italic;
+        if (properties.Flag(Prid.Bold)) paragraph.FontWeight = FontWeights.Bold;
+        if (properties.Flag(Prid.Italic)) paragraph.FontStyle = FontStyles.Italic;
         var decorations = new TextDecorationCollection();
         if (properties.Flag(Prid.Underline))
-            foreach (var d in System.Windows.TextDecorations.Underline) decorations.Add(d);
+            foreach (var d in TextDecorations.Underline) decorations.Add(d);
         if (properties.Flag(Prid.Strikethrough))
-            foreach (var d in System.Windows.TextDecorations.Strikethrough) decorations.Add(d);
+            foreach (var d in TextDecorations.Strikethrough) decorations.Add(d);
         if (decorations.Count > 0) paragraph.TextDecorations = decorations;
 
         var first = true;
@@ -99,7 +99,7 @@ public static class OneStoreRenderer
 
         var table = new Table { Margin = new Thickness(0, 4, 0, 8), CellSpacing = 0 };
         for (var i = 0; i < columnCount; i++) table.Columns.Add(new TableColumn());
-        var border = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x55, 0x80, 0x80, 0x80));
+        var border = new SolidColorBrush(Color.FromArgb(0x55, 0x80, 0x80, 0x80));
         var group = new TableRowGroup();
         foreach (var row in rows)
         {
