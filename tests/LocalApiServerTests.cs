@@ -72,6 +72,17 @@ public sealed class LocalApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task AConnectionThatSendsNothing_IsClosedAfterTheTimeout()
+    {
+        _server.Start();
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, AppSettings.Current.LocalApiPort);
+
+        using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        Assert.Equal(0, await client.GetStream().ReadAsync(new byte[16], wait.Token));
+    }
+
+    [Fact]
     public async Task Start_ListensOnNothingWhenTheApiIsDisabled()
     {
         AppSettings.Current.LocalApiEnabled = false;

@@ -26,20 +26,28 @@ public sealed class DocxConverter : IDisposable
     private DocxConverter(string path)
     {
         _zip = ZipFile.OpenRead(path);
-        _document = ReadXml("word/document.xml") ?? throw new InvalidDataException("word/document.xml fehlt – keine gültige .docx-Datei.");
-        _numbering = ReadXml("word/numbering.xml");
-        var rels = ReadXml("word/_rels/document.xml.rels");
-        if (rels is not null)
+        try
         {
-            foreach (var rel in rels.Root!.Elements())
+            _document = ReadXml("word/document.xml") ?? throw new InvalidDataException("word/document.xml fehlt – keine gültige .docx-Datei.");
+            _numbering = ReadXml("word/numbering.xml");
+            var rels = ReadXml("word/_rels/document.xml.rels");
+            if (rels is not null)
             {
-                var id = rel.Attribute("Id")?.Value;
-                var target = rel.Attribute("Target")?.Value;
-                if (id is not null && target is not null)
-                    _relationships[id] = target;
+                foreach (var rel in rels.Root!.Elements())
+                {
+                    var id = rel.Attribute("Id")?.Value;
+                    var target = rel.Attribute("Target")?.Value;
+                    if (id is not null && target is not null)
+                        _relationships[id] = target;
+                }
             }
+            DetectBodyFontSize();
         }
-        DetectBodyFontSize();
+        catch
+        {
+            _zip.Dispose();
+            throw;
+        }
     }
 
     private XDocument? ReadXml(string entryName)
@@ -64,7 +72,9 @@ public sealed class DocxConverter : IDisposable
         try
         {
             using var converter = new DocxConverter(path);
-            var count = converter.BodyBlocks().Count(b => b.Name == W + "p" && converter.IsHeading(b));
+            // As in Build, content before the first heading forms its own part.
+            var count = converter.BodyBlocks().Where(b => b.Name == W + "p" || b.Name == W + "tbl")
+                .Where((b, index) => index == 0 || b.Name == W + "p" && converter.IsHeading(b)).Count();
             return Math.Max(1, count);
         }
         catch { return 1; }

@@ -104,7 +104,7 @@ namespace Notizi.Services
         {
             using var stream = client.GetStream();
             client.ReceiveTimeout = 10000;
-            var (requestLine, headers, body) = await ReadRequestAsync(stream);
+            var (requestLine, headers, body) = await ReadRequestAsync(stream).WaitAsync(TimeSpan.FromMilliseconds(client.ReceiveTimeout));
             if (requestLine is null) return;
 
             var parts = requestLine.Split(' ');
@@ -191,7 +191,8 @@ namespace Notizi.Services
         private static PairedClient? FindClient(string? token)
         {
             if (string.IsNullOrWhiteSpace(token)) return null;
-            return AppSettings.Current.PairedClients.FirstOrDefault(c => string.Equals(c.Token, token, StringComparison.Ordinal));
+            lock (AppSettings.Current.PairedClients)
+                return AppSettings.Current.PairedClients.FirstOrDefault(c => string.Equals(c.Token, token, StringComparison.Ordinal));
         }
 
         private static async Task HandlePairingAsync(NetworkStream stream, string body)
@@ -228,11 +229,14 @@ namespace Notizi.Services
             var token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
             Application.Current.Dispatcher.Invoke(() =>
             {
-                AppSettings.Current.PairedClients.RemoveAll(c => c.Id == id);
-                AppSettings.Current.PairedClients.Add(new PairedClient
+                lock (AppSettings.Current.PairedClients)
                 {
-                    Id = id, Name = name, Token = token, PairedUtc = DateTime.UtcNow
-                });
+                    AppSettings.Current.PairedClients.RemoveAll(c => c.Id == id);
+                    AppSettings.Current.PairedClients.Add(new PairedClient
+                    {
+                        Id = id, Name = name, Token = token, PairedUtc = DateTime.UtcNow
+                    });
+                }
                 AppSettings.Current.Save();
             });
             ClosePairingWindow();
@@ -323,7 +327,7 @@ namespace Notizi.Services
             await stream.FlushAsync();
         }
 
-        private static string StatusText(int status) => status switch { 200 => "OK", 204 => "No Content", 401 => "Unauthorized", 404 => "Not Found", _ => "Internal Server Error" };
+        private static string StatusText(int status) => status switch { 200 => "OK", 204 => "No Content", 400 => "Bad Request", 401 => "Unauthorized", 403 => "Forbidden", 404 => "Not Found", _ => "Internal Server Error" };
 
         // ------------------------------------------------------------------
         // Notiz-Anlage

@@ -100,13 +100,12 @@ public static class OcrService
     {
         var png = ScreenCapture.ToPngBytes(image);
 
-        var stream = new InMemoryRandomAccessStream();
-        var writer = new DataWriter(stream);
+        using var stream = new InMemoryRandomAccessStream();
+        using var writer = new DataWriter(stream);
         writer.WriteBytes(png);
         await writer.StoreAsync();
         await writer.FlushAsync();
         writer.DetachStream();
-        writer.Dispose();
 
         stream.Seek(0);
         var decoder = await BitmapDecoder.CreateAsync(stream);

@@ -527,7 +527,7 @@ public partial class NoteWindow
         if (!keep) return;
 
         var typed = TitleEditor.Text.Trim();
-        _note.CustomTitle = typed.Length == 0 ? null : typed;
+        _note.CustomTitle = typed.Length == 0 || (!_note.HasCustomTitle && typed == _note.Title) ? null : typed;
         SaveNow();
         UpdateHeader();
     }

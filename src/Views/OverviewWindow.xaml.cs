@@ -206,7 +206,7 @@ public partial class OverviewWindow : Window
         // Zeitraum: zuletzt geändert
         DateTime? cutoff = TimeFilter.SelectedIndex switch
         {
-            1 => DateTime.UtcNow.Date,
+            1 => DateTime.Today.ToUniversalTime(),
             2 => DateTime.UtcNow.AddDays(-7),
             3 => DateTime.UtcNow.AddDays(-30),
             4 => DateTime.UtcNow.AddMonths(-12),
@@ -300,7 +300,7 @@ public partial class OverviewWindow : Window
         IOrderedEnumerable<NoteTask> sorted = SortBox.SelectedIndex switch
         {
             1 => filtered.OrderBy(t => t.NoteTitle, StringComparer.CurrentCultureIgnoreCase).ThenBy(t => t.Index),
-            2 => filtered.OrderByDescending(t => t.NoteId).ThenBy(t => t.Index),
+            2 => filtered.OrderByDescending(t => _allNotes.First(n => n.Id == t.NoteId).ModifiedUtc).ThenBy(t => t.Index),
             _ => filtered.OrderBy(t => t.Done)
                          .ThenBy(t => t.Due == null ? 1 : 0)
                          .ThenBy(t => t.Due ?? DateTime.MaxValue)
@@ -392,7 +392,11 @@ public partial class OverviewWindow : Window
     private void Filter_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (!_filtersReady) return;
-        AppSettings.Current.OverviewSortIndex = SortBox.SelectedIndex;
+        if (!TaskMode && AppSettings.Current.OverviewSortIndex != SortBox.SelectedIndex)
+        {
+            AppSettings.Current.OverviewSortIndex = SortBox.SelectedIndex;
+            AppSettings.Current.Save();
+        }
         ApplyFiltersAndSort();
     }
 
@@ -544,7 +548,7 @@ public partial class OverviewWindow : Window
             // In der Notizansicht gelten die Knöpfe der aktiven Dokumentart.
             BtnDelete.Visibility = Visibility.Visible;
 
-        // Sortierung passt sich der Art an; die Auswahl wird zurückgesetzt.
+        // Sortierung passt sich der Art an; Aufgaben beginnen mit der ersten, Notizen mit der gespeicherten.
         bool previous = _filtersReady;
         _filtersReady = false;
         SortBox.Items.Clear();
@@ -565,7 +569,7 @@ public partial class OverviewWindow : Window
             SortBox.Items.Add("Meiste Anhänge");
             SortBox.Items.Add("Längster Inhalt");
         }
-        SortBox.SelectedIndex = 0;
+        SortBox.SelectedIndex = tasks ? 0 : Math.Clamp(AppSettings.Current.OverviewSortIndex, 0, SortBox.Items.Count - 1);
         _filtersReady = previous;
     }
 

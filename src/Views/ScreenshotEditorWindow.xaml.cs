@@ -262,11 +262,11 @@ public partial class ScreenshotEditorWindow : Window
 
         try
         {
-            var pixel = new Int32Rect(
-                (int)Math.Clamp(rect.X, 0, _original.PixelWidth - 1),
-                (int)Math.Clamp(rect.Y, 0, _original.PixelHeight - 1),
-                (int)Math.Clamp(rect.Width, 1, _original.PixelWidth - (int)rect.X),
-                (int)Math.Clamp(rect.Height, 1, _original.PixelHeight - (int)rect.Y));
+            int left = (int)Math.Clamp(rect.X, 0, _original.PixelWidth - 1);
+            int top = (int)Math.Clamp(rect.Y, 0, _original.PixelHeight - 1);
+            var pixel = new Int32Rect(left, top,
+                (int)Math.Clamp(rect.Right - left, 1, _original.PixelWidth - left),
+                (int)Math.Clamp(rect.Bottom - top, 1, _original.PixelHeight - top));
 
             var cropped = new CroppedBitmap(_original, pixel);
             // The larger the block, the more unreadable the text. The block size grows with the

@@ -259,6 +259,8 @@ public partial class ScreenshotOverlay : Window
 
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
+        // While dragging, the selection is not final yet.
+        if (_dragging && e.Key != Key.Escape) return;
         switch (e.Key)
         {
             case Key.Escape:

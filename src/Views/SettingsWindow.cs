@@ -308,13 +308,17 @@ public sealed class SettingsWindow : Window
             _apiStatus.Foreground = new SolidColorBrush(Color.FromRgb(0xC6, 0x28, 0x28));
         }
 
+        var selected = _pairedList.SelectedItem;
         _pairedList.ItemsSource = null;
         _pairedList.Items.Clear();
         if (AppSettings.Current.PairedClients.Count == 0)
             _pairedList.Items.Add(new TextBlock { Text = "  noch keine Erweiterung gekoppelt",
                 Foreground = new SolidColorBrush(Color.FromRgb(0x99, 0x99, 0x99)), FontStyle = FontStyles.Italic });
         else
+        {
             _pairedList.ItemsSource = AppSettings.Current.PairedClients;
+            _pairedList.SelectedItem = selected;
+        }
     }
 
     private void StartPairing()
@@ -387,7 +391,7 @@ public sealed class SettingsWindow : Window
         if (MessageBox.Show(this, $"Kopplung mit „{c.Name}“ aufheben?\n\nDie Erweiterung kann danach keine Notizen mehr anlegen.",
                 "Kopplung aufheben", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
-        AppSettings.Current.PairedClients.RemoveAll(x => x.Id == c.Id);
+        lock (AppSettings.Current.PairedClients) AppSettings.Current.PairedClients.RemoveAll(x => x.Id == c.Id);
         AppSettings.Current.Save();
         RefreshApiState();
     }
